@@ -1,0 +1,11 @@
+namespace BCAXInterface
+{
+    public class BcaConfig
+    {
+        public static void BcaDeinit()
+        {
+            // Shuts down the service configuration.
+            Module1.amd();
+        }
+    }
+}

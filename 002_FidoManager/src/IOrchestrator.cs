@@ -1,0 +1,12 @@
+namespace FidoManager
+{
+    /// <summary>
+    /// Lifecycle hooks of the orchestrator singleton.
+    /// </summary>
+    public interface IOrchestrator
+    {
+        void InitializeAsync();
+
+        void Uninitialize();
+    }
+}

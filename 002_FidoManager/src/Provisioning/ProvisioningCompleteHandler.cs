@@ -1,0 +1,7 @@
+namespace FidoManager.Provisioning
+{
+    /// <summary>
+    /// The argument is true when provisioning succeeded.
+    /// </summary>
+    public delegate void ProvisioningCompleteHandler (bool isSuccess);
+}

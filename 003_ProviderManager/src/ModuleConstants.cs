@@ -1,0 +1,15 @@
+using System;
+
+namespace ProviderManager
+{
+    public class ModuleConstants
+    {
+        /// <summary>
+        /// Shared folder for the provisioning blobs; the trailing backslash lets file names be
+        /// appended directly.
+        /// </summary>
+        public static readonly string BlobDirectory = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Intel\\Intel(R) Security Assist\\";
+        public static readonly string AppletBlobFileName = "AppletProvision.blob";
+        public static readonly string SgxBlobFileName = "SgxProvision.blob";
+    }
+}
