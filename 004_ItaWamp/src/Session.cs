@@ -44,7 +44,7 @@ namespace Ita.Wamp
         {
             switch (Encoding)
             {
-                case Intel.Ita.WampEncoding.JSON:
+                case Intel.Ita.WampEncoding.Json:
                     var json = new JTokenJsonBinding();
 
                     this.RouteMessage(Ita.Wamp.Messages.MessageFactory.CreateMessage(json.Parse(((Intel.Ita.WampMessageJson)msg).Json)));
@@ -153,7 +153,7 @@ namespace Ita.Wamp
             // An unknown encoding falls through silently and nothing is sent.
             switch (Encoding)
             {
-                case Intel.Ita.WampEncoding.JSON:
+                case Intel.Ita.WampEncoding.Json:
                     var json = new JTokenJsonBinding();
 
                     this.OnSendMessage(new Intel.Ita.WampMessageJson(json.Format(message.CreateWampMessage())));

@@ -47,7 +47,16 @@ namespace Intel.Ita
 
         public void UnregisterEndpoint(string endpoint)
         {
+            lock (mRegistrations)
+                mRegistrations.Remove(endpoint);
 
+            lock (mHttpTransactionFactories)
+                mHttpTransactionFactories.Remove(endpoint);
+
+            lock (mWampSessionFactories)
+                mWampSessionFactories.Remove(endpoint);
+
+            CsLibWrapper.UnregisterCapability(endpoint);
         }
 
         /// <summary>
@@ -72,7 +81,13 @@ namespace Intel.Ita
 
         public void UnregisterAuthEndpoint(string authEndpoint)
         {
+            lock (mRegistrations)
+                mRegistrations.Remove(authEndpoint);
 
+            lock (mHttpTransactionFactories)
+                mAuthTransactionFactories.Remove(authEndpoint);
+
+            CsLibWrapper.UnregisterCapability(authEndpoint);
         }
 
 

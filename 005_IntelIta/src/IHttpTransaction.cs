@@ -1,0 +1,9 @@
+namespace Intel.Ita
+{
+    /// <summary>
+    /// One HTTP request's handler, made by an IHttpTransactionFactory.
+    /// </summary>
+    public interface IHttpTransaction
+    {
+    }
+}

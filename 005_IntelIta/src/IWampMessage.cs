@@ -1,0 +1,9 @@
+namespace Intel.Ita
+{
+    /// <summary>
+    /// One WAMP message in the encoding of its session.
+    /// </summary>
+    public interface IWampMessage
+    {
+    }
+}
