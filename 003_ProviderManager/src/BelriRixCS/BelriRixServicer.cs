@@ -36,7 +36,7 @@ namespace ProviderManager.BelriRixCS
             m_Log.DebugFormat("OnConnectionStateChange: state = {0} m_ConnectionState = {1}", state, m_ConnectionState);
             switch (state)
             {
-                case ConnectionState.Disconnected:
+                case ConnectionState.NotConnected:
                     UnRegisterEndpoints();
                     break;
 
@@ -127,7 +127,7 @@ namespace ProviderManager.BelriRixCS
             // The auth endpoint is removed last, after every client endpoint that refers to it.
             m_Ita.UnregisterAuthEndpoint(AUTHENTICATION_PATH);
 
-            m_ConnectionState = ConnectionState.Disconnected;
+            m_ConnectionState = ConnectionState.NotConnected;
             m_Log.Info("UN-Register Endpoints compete");
         }
     }

@@ -50,7 +50,7 @@ namespace ProviderManager.BelriRixCS
                     SendErrorResponse(HttpStatusCode.BadRequest, "Missing Challenge");
                     return;
                 }
-                else if (data.factorType == BioFactorTypes.Unknown)
+                else if (data.factorType == BioFactorTypes.UNKNOWN)
                 {
                     m_Log.Error("AssertionRequest: factorType is missing or Invalid");
                     SendErrorResponse(HttpStatusCode.BadRequest, "factorType is Missing or Invalid");
@@ -88,7 +88,7 @@ namespace ProviderManager.BelriRixCS
                 RequestStatusCode hResult = Mediator.GetInstance().NotifyRequestMatchRequest(data, out query);
                 m_Log.DebugFormat("NotifyRequestMatchRequest returned status = {0}  SessionId = {1}", hResult, query);
 
-                if (hResult == RequestStatusCode.OK)
+                if (hResult == RequestStatusCode.Success)
                 {
                     if (String.IsNullOrEmpty(query))
                     {

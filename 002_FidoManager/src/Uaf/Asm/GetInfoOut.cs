@@ -1,0 +1,6 @@
+namespace FidoManager.Uaf.Asm {
+
+   public class GetInfoOut {
+      public AuthenticatorInfo[] Authenticators { get; set; }
+   }
+}

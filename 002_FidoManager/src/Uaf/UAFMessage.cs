@@ -1,0 +1,6 @@
+namespace FidoManager.Uaf {
+
+   public class UAFMessage {
+      public string uafProtocolMessage { get; set; }
+   }
+}
