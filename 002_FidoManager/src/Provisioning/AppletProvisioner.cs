@@ -38,6 +38,7 @@ namespace FidoManager.Provisioning
             return Task.Run(async () =>
             {
                 bool isSuccess = false;
+                BlobData = null;
                 try
                 {
                     isSuccess = ReadProvisionBlob() || await ProvisionAsync();

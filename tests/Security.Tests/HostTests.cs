@@ -1,0 +1,80 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using ProviderManager;
+using Xunit;
+
+namespace Security.Tests
+{
+    [Collection("Service")]
+    public class HostTests
+    {
+        static string Token(DateTime expires)
+        {
+            long explp = (long)(expires - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            return "{\"app-name\":\"Secure Payment\",\"cap\":[\"belririxment/getbiometriccaps\",\"belririxment/requestmatch\",\"belririxment/getassertion\",\"belririxment/cancel\"],\"explp\":" + explp + "}";
+        }
+
+        [Fact]
+        public void AsmUninitOverHttpAnswersNotImplementedWithCors()
+        {
+            var response = ServiceFixture.Send(HttpMethod.Post, "security/asmuninit");
+
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Equal("Not Implemnted", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("*", ServiceFixture.Header(response, "Access-Control-Allow-Origin"));
+            Assert.Equal("x-jwstoken, Content-Type", ServiceFixture.Header(response, "Access-Control-Allow-Headers"));
+        }
+
+        [Fact]
+        public void WampWelcomesThenRoutesCalls()
+        {
+            using (var socket = ServiceFixture.Wamp())
+            {
+                Assert.Equal(2, (int)JArray.Parse(ServiceFixture.Exchange(socket, "[1,\"realm1\",{\"roles\":{\"caller\":{}}}]"))[0]);
+
+                var result = JArray.Parse(ServiceFixture.Exchange(socket, "[48,1,{},\"security.asminit\",[\"hello\"]]"));
+                Assert.Equal(50, (int)result[0]);
+                Assert.Equal(1, (int)result[1]);
+
+                var error = JArray.Parse(ServiceFixture.Exchange(socket, "[48,2,{},\"security.nothing\",[]]"));
+                Assert.Equal(8, (int)error[0]);
+                Assert.Equal("wamp.error.no_such_procedure", (string)error[4]);
+            }
+        }
+
+        [Fact]
+        public void PaymentOptionsAnswersWithCorsHeaders()
+        {
+            var response = ServiceFixture.Send(new HttpMethod("OPTIONS"), "belririxment/getbiometriccaps");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("*", ServiceFixture.Header(response, "Access-Control-Allow-Origin"));
+            Assert.Contains("x-jwstoken, Content-Type", ServiceFixture.Header(response, "Access-Control-Allow-Headers"));
+            Assert.Equal("POST, GET, OPTIONS", ServiceFixture.Header(response, "Access-Control-Allow-Methods"));
+        }
+
+        [Fact]
+        public void AuthTokenIsGrantedOnlyBeforeItExpires()
+        {
+            var granted = ServiceFixture.Send(HttpMethod.Post, "auth/belririxment", Token(DateTime.UtcNow.AddMinutes(30)));
+            Assert.Equal(HttpStatusCode.OK, granted.StatusCode);
+            Assert.False(string.IsNullOrEmpty((string)JObject.Parse(granted.Content.ReadAsStringAsync().Result)["accessToken"]));
+
+            var expired = ServiceFixture.Send(HttpMethod.Post, "auth/belririxment", Token(DateTime.UtcNow.AddMinutes(-1)));
+            Assert.Equal(HttpStatusCode.BadRequest, expired.StatusCode);
+            Assert.Equal("Invalid Authentication token", expired.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void EndpointsAnswerAgainAfterDisconnectAndConnect()
+        {
+            Mediator.GetInstance().DisconnectITA();
+            Assert.Equal(HttpStatusCode.NotFound, ServiceFixture.Send(new HttpMethod("OPTIONS"), "belririxment/cancel").StatusCode);
+
+            Mediator.GetInstance().ConnectWithITA();
+            Assert.Equal(HttpStatusCode.OK, ServiceFixture.Send(new HttpMethod("OPTIONS"), "belririxment/cancel").StatusCode);
+        }
+    }
+}
