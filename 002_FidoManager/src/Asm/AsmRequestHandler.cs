@@ -17,8 +17,8 @@ namespace FidoManager.Asm
         private List<IRequest> m_RequestList = new List<IRequest>();
 
         /// <summary>
-        /// Each handler is created once here and reused for every call, so any state a handler
-        /// holds carries over between requests.
+        /// The list names the handlers; each call runs a new handler of the matching type, so no
+        /// response of an earlier request carries over.
         /// </summary>
         public AsmRequestHandler()
         {
@@ -55,6 +55,7 @@ namespace FidoManager.Asm
                     IRequest request = m_RequestList.Find(x => x.RequestType.ToString() == asmReq.requestType);
                     if (request != null)
                     {
+                        request = (IRequest)Activator.CreateInstance(request.GetType());
                         asmResponse = request.Execute(asmReq.authenticatorIndex, asmReq.args);
                     }
                     else
