@@ -5,7 +5,8 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build Security.sln -nologo -v q
-export MONO_IOMAP=all LANG=${LANG:-en_US.UTF-8}
+# a culture with a name: the backend posts send it as Accept-Language
+export MONO_IOMAP=all LANG=en_US.UTF-8
 blobs="/usr/share/Intel/Intel(R) Security Assist"
 mkdir -p "$blobs" && cp -n stubs/Engine/SgxProvision.blob "$blobs/" || true
 mono stubs/Backend/bin/Debug/net48/ProvisioningBackend.exe &

@@ -1,15 +1,15 @@
 // Stand-in for the host library Intel.ItaLib.CsLibWrapper, which carries browser traffic to the
-// endpoints that ItaService registers. It serves on loopback only: plain HTTP on the port of the
-// setting ItaHttpPort, and WAMP over WebSocket (subprotocol wamp.2.json) at
-// ws://127.0.0.1:<ItaWampPort>/<endpoint>. Like a WAMP router, it answers HELLO with WELCOME
+// endpoints that ItaService registers. It serves on loopback only: plain HTTP/1.1 on the port of
+// the setting ItaHttpPort (a request that nobody answers in ItaRequestTimeoutSeconds gets 504),
+// and WAMP over WebSocket (subprotocol wamp.2.json) at ws://127.0.0.1:<ItaWampPort>/<endpoint>. Like a WAMP router, it answers HELLO with WELCOME
 // itself and hands every later message of the session to ItaService.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -51,7 +51,7 @@ namespace Intel.ItaLib
         static readonly ConcurrentDictionary<ulong, TaskCompletionSource<Response>> s_Pending = new ConcurrentDictionary<ulong, TaskCompletionSource<Response>>();
         static readonly ConcurrentDictionary<ulong, WebSocket> s_Sockets = new ConcurrentDictionary<ulong, WebSocket>();
         static readonly ConcurrentDictionary<string, string> s_Capabilities = new ConcurrentDictionary<string, string>();
-        static HttpListener s_Http;
+        static TcpListener s_Http;
         static WebSocketListener s_Wamp;
         static CancellationTokenSource s_Stop;
         static long s_NextId;
@@ -70,8 +70,7 @@ namespace Intel.ItaLib
         public static void InitializeIta()
         {
             s_Stop = new CancellationTokenSource();
-            s_Http = new HttpListener();
-            s_Http.Prefixes.Add("http://127.0.0.1:" + HttpPort + "/");
+            s_Http = new TcpListener(IPAddress.Loopback, HttpPort);
             s_Http.Start();
 
             var options = new WebSocketListenerOptions { SubProtocols = new[] { "wamp.2.json" } };
@@ -87,7 +86,7 @@ namespace Intel.ItaLib
         public static void FinalizeIta()
         {
             s_Stop.Cancel();
-            s_Http.Close();
+            s_Http.Stop();
             s_Wamp.StopAsync().Wait();
             SetState(ConnectionState.NotConnected);
         }
@@ -143,54 +142,72 @@ namespace Intel.ItaLib
         {
             while (!stop.IsCancellationRequested)
             {
-                HttpListenerContext context;
-                try { context = await s_Http.GetContextAsync(); }
+                TcpClient client;
+                try { client = await s_Http.AcceptTcpClientAsync(); }
                 catch (Exception) { continue; }
-                var _ = Task.Run(() => ServeHttp(context));
+                var _ = Task.Run(() => ServeHttp(client));
             }
         }
 
-        static async Task ServeHttp(HttpListenerContext context)
+        // One HTTP/1.1 request a connection: the request line, header lines and a body of
+        // Content-Length bytes; the answer closes the connection.
+        static async Task ServeHttp(TcpClient client)
         {
-            var request = context.Request;
-            string resource = request.RawUrl.Substring(1);
-            string path = resource.Split('?')[0];
-            string headers = string.Concat(request.Headers.AllKeys.Select(k => k + ": " + request.Headers[k] + "\n"));
-            string content;
-            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                content = reader.ReadToEnd();
-
-            ulong id = (ulong)Interlocked.Increment(ref s_NextId);
-            var pending = new TaskCompletionSource<Response>();
-            s_Pending[id] = pending;
-            Response response = null;
-            if (s_Capabilities.Values.Contains(path))
-                OnProcessAuthTokenRequest?.Invoke(id, request.HttpMethod, resource, headers, content);
-            else if (s_Capabilities.Keys.Any(c => path == c || path.StartsWith(c + "/")))
-                OnProcessHttpRequest?.Invoke(id, request.HttpMethod, resource, headers, content);
-            else
-                response = new Response { Status = 404, Content = "No such endpoint" };
-
-            if (response == null && await Task.WhenAny(pending.Task, Task.Delay(RequestTimeout)) == pending.Task)
-                response = pending.Task.Result;
-            s_Pending.TryRemove(id, out pending);
-            if (response == null)
-                response = new Response { Status = 504, Content = "Request timed out" };
-
-            var reply = context.Response;
-            reply.StatusCode = response.Status;
-            foreach (var line in (response.Headers ?? "").Split('\n'))
+            using (client)
+            using (NetworkStream stream = client.GetStream())
             {
-                var pair = line.Split(new[] { ':' }, 2);
-                if (pair.Length < 2) continue;
-                string name = pair[0].Trim(), value = pair[1].Trim();
-                if (name.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) reply.ContentType = value;
-                else if (!name.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) reply.AppendHeader(name, value);
+                var head = new List<byte>();
+                while (head.Count < 4 || Encoding.ASCII.GetString(head.ToArray(), head.Count - 4, 4) != "\r\n\r\n")
+                {
+                    int next = stream.ReadByte();
+                    if (next < 0) return;
+                    head.Add((byte)next);
+                }
+                string[] lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] requestLine = lines[0].Split(' ');
+                string verb = requestLine[0], resource = requestLine[1].TrimStart('/'), path = resource.Split('?')[0];
+                var headerLines = lines.Skip(1).ToList();
+                string headers = string.Concat(headerLines.Select(l => l + "\n"));
+
+                string lengthLine = headerLines.FirstOrDefault(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase));
+                byte[] body = new byte[lengthLine == null ? 0 : int.Parse(lengthLine.Substring(15).Trim())];
+                if (body.Length > 0 && headerLines.Any(l => l.StartsWith("Expect: 100-continue", StringComparison.OrdinalIgnoreCase)))
+                    await Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
+                for (int read = 0, n; read < body.Length; read += n)
+                    if ((n = await stream.ReadAsync(body, read, body.Length - read)) == 0) return;
+
+                ulong id = (ulong)Interlocked.Increment(ref s_NextId);
+                var pending = new TaskCompletionSource<Response>();
+                s_Pending[id] = pending;
+                Response response = null;
+                if (s_Capabilities.Values.Contains(path))
+                    OnProcessAuthTokenRequest?.Invoke(id, verb, resource, headers, Encoding.UTF8.GetString(body));
+                else if (s_Capabilities.Keys.Any(c => path == c || path.StartsWith(c + "/")))
+                    OnProcessHttpRequest?.Invoke(id, verb, resource, headers, Encoding.UTF8.GetString(body));
+                else
+                    response = new Response { Status = 404, Content = "No such endpoint" };
+
+                if (response == null && await Task.WhenAny(pending.Task, Task.Delay(RequestTimeout)) == pending.Task)
+                    response = pending.Task.Result;
+                s_Pending.TryRemove(id, out pending);
+                if (response == null)
+                    response = new Response { Status = 504, Content = "Request timed out" };
+
+                byte[] content = Encoding.UTF8.GetBytes(response.Content ?? "");
+                var reply = new StringBuilder("HTTP/1.1 " + response.Status + " " + (HttpStatusCode)response.Status + "\r\n");
+                foreach (var line in (response.Headers ?? "").Split('\n').Where(l => l.Contains(':')))
+                    if (!line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                        reply.Append(line.Trim() + "\r\n");
+                reply.Append("Content-Length: " + content.Length + "\r\nConnection: close\r\n\r\n");
+                await Write(stream, reply.ToString());
+                await stream.WriteAsync(content, 0, content.Length);
             }
-            byte[] body = Encoding.UTF8.GetBytes(response.Content ?? "");
-            reply.ContentLength64 = body.Length;
-            reply.OutputStream.Write(body, 0, body.Length);
-            reply.Close();
+        }
+
+        static Task Write(NetworkStream stream, string text)
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            return stream.WriteAsync(bytes, 0, bytes.Length);
         }
 
         static async Task AcceptWamp(CancellationToken stop)
