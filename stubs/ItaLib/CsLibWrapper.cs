@@ -63,8 +63,8 @@ namespace Intel.ItaLib
             return int.TryParse(ConfigurationManager.AppSettings[name], out value) ? value : fallback;
         }
 
-        public static int HttpPort { get { return Setting("ItaHttpPort", 47101); } }
-        public static int WampPort { get { return Setting("ItaWampPort", 47102); } }
+        static int HttpPort { get { return Setting("ItaHttpPort", 47101); } }
+        static int WampPort { get { return Setting("ItaWampPort", 47102); } }
         static TimeSpan RequestTimeout { get { return TimeSpan.FromSeconds(Setting("ItaRequestTimeoutSeconds", 30)); } }
 
         public static void InitializeIta()

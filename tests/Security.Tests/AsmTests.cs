@@ -1,4 +1,5 @@
 using System.IO;
+using BCAXInterface;
 using System.Linq;
 using FidoManager;
 using FidoManager.Asm;
@@ -80,6 +81,16 @@ namespace Security.Tests
             Assert.Equal(1, (int)Asm("Register", new { appID = " ", username = "alice", finalChallenge = Challenge })["statusCode"]);
             Assert.Equal(1, (int)Authenticate("a", new[] { new { contentType = "text/plain", content = "" } })["statusCode"]);
             Assert.Null(Asm("GetInfo", null, "{\"major\":1,\"minor\":1}"));
+        }
+
+        [Fact]
+        public void EngineRefusalOfACommandIsThrown()
+        {
+            using (var provider = new FidoProvider())
+            {
+                Assert.Throws<PabeWrapperException>(() => provider.ProcessCommand(new byte[] { 0x01, 0x34, 0x09 }));
+                Assert.NotNull(provider.ProcessCommand(new byte[] { 0x01, 0x34, 0x00, 0x00 }));
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using Intel.Ita;
 using Newtonsoft.Json.Linq;
 using ProviderManager;
 using Xunit;
@@ -75,6 +76,18 @@ namespace Security.Tests
 
             Mediator.GetInstance().ConnectWithITA();
             Assert.Equal(HttpStatusCode.OK, ServiceFixture.Send(new HttpMethod("OPTIONS"), "belririxment/cancel").StatusCode);
+        }
+
+        [Fact]
+        public void EndpointNameIsTakenUntilUnregistered()
+        {
+            var ita = new ItaService();
+            ita.RegisterAuthEndpoint("test/auth", new AuthTransactionFactory<ProviderManager.BelriRixCS.AuthenticationTransaction>());
+            Assert.Throws<EndpointAlreadyRegistered>(() => ita.RegisterEndpoint("test/auth", null));
+
+            ita.UnregisterAuthEndpoint("test/auth");
+            ita.RegisterEndpoint("test/auth", null);
+            ita.UnregisterEndpoint("test/auth");
         }
     }
 }

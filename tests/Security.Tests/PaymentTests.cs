@@ -50,7 +50,7 @@ namespace Security.Tests
         static HttpResponseMessage GetAssertion(string sessionUri)
         {
             HttpResponseMessage response;
-            while ((response = ServiceFixture.Send(HttpMethod.Get, sessionUri)).StatusCode == HttpStatusCode.Conflict)
+            for (int i = 0; (response = ServiceFixture.Send(HttpMethod.Get, sessionUri)).StatusCode == HttpStatusCode.Conflict && i < 100; i++)
                 Thread.Sleep(50);
             return response;
         }
