@@ -36,16 +36,19 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void BlobTheAppletRefusesIsProvisionedAgain()
+        public void BlobTheAppletRefusesOrThatCannotBeParsedIsProvisionedAgain()
         {
             Assert.True(Provision());
             string refused = File.ReadAllText(BlobPath).Replace("\"SealedData\":\"", "\"SealedData\":\"AAAA");
-            File.WriteAllText(BlobPath, refused);
-            int posts = m_Service.Backend.Posts;
+            foreach (string bad in new[] { refused, "not json" })
+            {
+                File.WriteAllText(BlobPath, bad);
+                int posts = m_Service.Backend.Posts;
 
-            Assert.True(Provision());
-            Assert.Equal(posts + 2, m_Service.Backend.Posts);
-            Assert.NotEqual(refused, File.ReadAllText(BlobPath));
+                Assert.True(Provision());
+                Assert.Equal(posts + 2, m_Service.Backend.Posts);
+                Assert.NotEqual(bad, File.ReadAllText(BlobPath));
+            }
         }
 
         [Fact]

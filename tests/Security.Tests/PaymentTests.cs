@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -73,6 +74,30 @@ namespace Security.Tests
             Assert.True((bool)caps["bioInfos"][0]["isOSEnrolled"]);
             Assert.Equal(40, ((string)caps["deviceInfo"]).Length);
             Assert.Equal(3, (int)caps["securityLevel"]);
+        }
+
+        const string Watching = "Applet blob file watcher will be watching from now on..!";
+        const string Changed = "AppletBlob file has been changed";
+
+        static string LastWatcherEvent()
+        {
+            return ServiceFixture.Log.GetEvents().Select(e => e.RenderedMessage).LastOrDefault(m => m == Watching || m == Changed);
+        }
+
+        [Fact]
+        public void ChangedAppletBlobIsProvisionedAgainByTheWatcher()
+        {
+            // The watcher is on only once a timer check has found the blob good.
+            for (int i = 0; i < 150 && LastWatcherEvent() != Watching; i++)
+                Thread.Sleep(200);
+            string blobPath = ModuleConstants.BlobDirectory + ModuleConstants.AppletBlobFileName;
+            File.WriteAllText(blobPath, "changed");
+            for (int i = 0; i < 30 && LastWatcherEvent() != Changed; i++)
+                Thread.Sleep(100);
+
+            Assert.Equal(Changed, LastWatcherEvent());
+            WaitForCaps();
+            Assert.NotEqual("changed", File.ReadAllText(blobPath));
         }
 
         [Fact]

@@ -6,6 +6,8 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using log4net.Appender;
+using log4net.Config;
 using ProviderManager;
 using Xunit;
 
@@ -21,11 +23,13 @@ namespace Security.Tests
         public const string Host = "http://127.0.0.1:47101/";
         public readonly ProvisioningBackend.Backend Backend = new ProvisioningBackend.Backend(47103);
         public readonly SecurityService.Service Service = new SecurityService.Service(ProvisioningEndPoint);
+        public static readonly MemoryAppender Log = new MemoryAppender();
 
         public ServiceFixture()
         {
             Directory.CreateDirectory(ModuleConstants.BlobDirectory);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SgxProvision.blob"), ModuleConstants.BlobDirectory + ModuleConstants.SgxBlobFileName, true);
+            BasicConfigurator.Configure(Log);
             Backend.Start();
             Service.Start();
             Assert.True(Service.FidoProvisioning.Wait(TimeSpan.FromSeconds(30)) && Service.FidoProvisioning.Result);

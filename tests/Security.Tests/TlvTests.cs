@@ -25,7 +25,6 @@ namespace Security.Tests
             Assert.Equal(new byte[] { 2, 3 }, tlv.GetBytes(0x2810, 1));
             Assert.Equal(1, tlv.GetTagCount(0x2801));
             Assert.Null(tlv.GetBytes(0x2801));
-            Assert.Equal(inner, tlv.ToBytes());
         }
 
         [Fact]

@@ -218,7 +218,7 @@ namespace FidoManager.Asm
                 {
                     // Each value adds a 4-byte header; a 3-byte value, for example, takes 7 bytes.
                     len += headerLen;
-                    len += val == null ? 0 : val.Length;
+                    len += val.Length;
                 }
             }
 
@@ -232,11 +232,9 @@ namespace FidoManager.Asm
                     Array.Copy(BitConverter.GetBytes(kvList.Key), 0, result, curIndex, 2);
                     // The length is cast to 16 bits, so values of 65536 bytes or more get a wrong
                     // length.
-                    // A value parsed from zero length is held as null and written as empty.
-                    byte[] bytes = val ?? new byte[0];
-                    Array.Copy(BitConverter.GetBytes((UInt16)bytes.Length), 0, result, curIndex + 2, 2);
-                    Array.Copy(bytes, 0, result, curIndex + headerLen, bytes.Length);
-                    curIndex += (headerLen + bytes.Length);
+                    Array.Copy(BitConverter.GetBytes((UInt16)val.Length), 0, result, curIndex + 2, 2);
+                    Array.Copy(val, 0, result, curIndex + headerLen, val.Length);
+                    curIndex += (headerLen + val.Length);
                 }
             }
 

@@ -67,7 +67,17 @@ namespace FidoManager.Provisioning
                 return false;
             }
 
-            FidoBlob blob = JsonConvert.DeserializeObject<FidoBlob>(File.ReadAllText(BlobPath));
+            FidoBlob blob;
+            try
+            {
+                blob = JsonConvert.DeserializeObject<FidoBlob>(File.ReadAllText(BlobPath));
+            }
+            catch (Exception ex)
+            {
+                m_Log.Error("FIDO applet blob could not be read, provisioning again", ex);
+                return false;
+            }
+
             if (blob == null || string.IsNullOrEmpty(blob.SealedData) || !IsSealedDataValid(blob.SealedData.FromBase64UrlString()))
             {
                 m_Log.Warn("FIDO applet refused the kept blob, provisioning again");
