@@ -293,7 +293,9 @@ namespace ProviderManager
                         provisioningNeeded = true;
 
                         // provisioning needed, remove blob & cache it; otherwise loaded blob may 
-                        // overwrite this function caller's settings resulting in quick re-provisioning
+                        // overwrite this function caller's settings resulting in quick re-provisioning.
+                        // The watcher is off first, so the delete does not start a second provisioning.
+                        m_AppletBlobFileWatcher.EnableRaisingEvents = false;
                         System.IO.File.Delete(ModuleConstants.BlobDirectory + ModuleConstants.AppletBlobFileName);
                         RemoveCachedBlob();
                     }
@@ -315,6 +317,7 @@ namespace ProviderManager
                     provisioningNeeded = true;
 
                     //In this case, we want to remove the blob for safety - encouraging the re-provisioning.
+                    m_AppletBlobFileWatcher.EnableRaisingEvents = false;
                     System.IO.File.Delete(ModuleConstants.BlobDirectory + ModuleConstants.AppletBlobFileName);
                     RemoveCachedBlob();
                 }
@@ -344,7 +347,13 @@ namespace ProviderManager
             bool provisioningNeeded = false;
 
             // CertExpInfo already carries the "20" century prefix added when the blob was written.
-            // A blob written without a cert expiry makes this parse throw.
+            // A blob written without a cert expiry is provisioned again, as method 1 does when the
+            // applet gives none.
+            if (AppletBlob.CertExpInfo == null)
+            {
+                m_Log.Warn("Applet blob has no certificate expiration, kicking off re-provisioning");
+                return true;
+            }
             DateTime dtIso8601 = DateTime.ParseExact(AppletBlob.CertExpInfo, "yyyyMMddHHmmssK", null, DateTimeStyles.AdjustToUniversal);
             long lngCertExp = dtIso8601.Ticks / TimeSpan.TicksPerSecond;
             long lngCurrTime = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
@@ -356,7 +365,9 @@ namespace ProviderManager
                 provisioningNeeded = true;
 
                 // provisioning needed, remove blob & cache it; otherwise loaded blob may 
-                // overwrite this function caller's settings resulting in quick re-provisioning
+                // overwrite this function caller's settings resulting in quick re-provisioning.
+                // The watcher is off first, so the delete does not start a second provisioning.
+                m_AppletBlobFileWatcher.EnableRaisingEvents = false;
                 System.IO.File.Delete(ModuleConstants.BlobDirectory + ModuleConstants.AppletBlobFileName);
                 RemoveCachedBlob();
             }
@@ -414,8 +425,9 @@ namespace ProviderManager
 
                 // The first two DeviceInfo characters are read as hex and taken mod 7 to pick a
                 // DayOfWeek value, where 0 is Sunday. For example, "A3" gives 163 % 7 = 2, which
-                // is Tuesday, so devices spread their renewals over the week.
-                int reprovDay = System.Convert.ToInt32(AppletBlob.DeviceInfo.Substring(0, 2), 16) % 7;
+                // is Tuesday, so devices spread their renewals over the week. A blob without
+                // DeviceInfo converts null, which gives 0, Sunday.
+                int reprovDay = System.Convert.ToInt32(AppletBlob.DeviceInfo?.Substring(0, 2), 16) % 7;
                 m_Log.DebugFormat("This computer is scheduled to reprovision on this weekday: {0}", reprovDay);
 
                 utcNow = DateTime.Now;
@@ -463,8 +475,9 @@ namespace ProviderManager
                     return true;                // need provisionings
                 }
 
-                // method 3: check the issuer certificate once the blob has been verified
-                return CheckIssuerCertificateExpiration();
+                // method 3: check the issuer certificate once the blob has been verified; an applet
+                // that failed to answer leaves the sealed data unverified, so it is not parsed
+                return m_BlobIntegrityVerified && CheckIssuerCertificateExpiration();
             }
             else
             {

@@ -138,11 +138,12 @@ namespace ProviderManager
             }
             finally
             {
-                // The handle is closed but not reset to INVALID_SESSION, so a later CancelIVA on
-                // this instance closes it again.
+                // The handle is reset once closed, so a later CancelIVA on this instance does not
+                // close it again.
                 if (m_AppletSessionHandle != INVALID_SESSION)
                 {
                     PaymentAppletWrapper.PaymentAppletCloseSession(m_AppletSessionHandle);
+                    m_AppletSessionHandle = INVALID_SESSION;
                 }
 
                 m_AuthProvider.OnAuthResult -= AuthProvider_OnAuthResult;
@@ -173,6 +174,7 @@ namespace ProviderManager
                 if (m_AppletSessionHandle != INVALID_SESSION)
                 {
                     PaymentAppletWrapper.PaymentAppletCloseSession(m_AppletSessionHandle);
+                    m_AppletSessionHandle = INVALID_SESSION;
                 }
 
                 m_AuthProvider.OnAuthResult -= AuthProvider_OnAuthResult;
@@ -222,6 +224,7 @@ namespace ProviderManager
                 if (m_AppletSessionHandle != INVALID_SESSION)
                 {
                     PaymentAppletWrapper.PaymentAppletCloseSession(m_AppletSessionHandle);
+                    m_AppletSessionHandle = INVALID_SESSION;
                 }
             }
         }

@@ -234,9 +234,8 @@ namespace ProviderManager
         public void CancelIVA(bool isUserInitiated = true, bool tryAgain = false)
         {
             m_Log.DebugFormat("Canceling: SessionId {0}", SessionId);
-            // tryAgain is not passed on here; false is always sent, so the cancel notice always
-            // fires.
-            BioData.CancelIVA(SessionId, isUserInitiated, false);
+            // With tryAgain set, no cancel notice fires, so Status stays unchanged for a retry.
+            BioData.CancelIVA(SessionId, isUserInitiated, tryAgain);
         }
 
         /// <summary>
@@ -244,9 +243,11 @@ namespace ProviderManager
         /// </summary>
         private void CancelWBFMatch()
         {
-            if (m_IdFinger != null)
+            // Read once: the worker thread sets the field to null when the identify ends.
+            IdentifyFinger idFinger = m_IdFinger;
+            if (idFinger != null)
             {
-                m_IdFinger.Cancel();
+                idFinger.Cancel();
             }
 
         }

@@ -31,11 +31,11 @@ namespace ProviderManager
             return m_SingleInstance;
         }
         /// <summary>
-        /// Each call starts a new servicer and drops the reference to any earlier one without
-        /// stopping it.
+        /// Each call stops any earlier servicer, then starts a new one.
         /// </summary>
         public void ConnectWithITA()
         {
+            DisconnectITA();
             m_Servicer = new BelriRixServicer();
             m_Servicer.Start();
         }

@@ -112,6 +112,11 @@ namespace ProviderManager.BelriRixCS
                 string jsonString = JsonConvert.SerializeObject(aData);
                 SendJsonResponse(jsonString);
             }
+            else if (response == null || response.Length == 0)
+            {
+                m_Log.Error("No assertion status for SessionId: " + sessionId);
+                SendErrorResponse(HttpStatusCode.InternalServerError, "Unkown Assertion Status");
+            }
             else
             { // Error status
                 switch ((ProviderStatus)response[0])

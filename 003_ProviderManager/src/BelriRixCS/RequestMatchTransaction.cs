@@ -125,6 +125,7 @@ namespace ProviderManager.BelriRixCS
             catch (Exception ex)
             {
                 m_Log.Error("Request Match: unexpected exception ", ex);
+                SendErrorResponse(HttpStatusCode.InternalServerError, "Request Match failed");
                 return;
             }
         }
