@@ -66,11 +66,28 @@ namespace Security.Tests
             Assert.Equal(0, (int)signed["statusCode"]);
             var assertion = new TlvHelper(((string)signed["responseData"]["assertion"]).FromBase64UrlString(), true);
             Assert.NotNull(assertion.GetBytes(0x3E04));
+            var blank = Asm("Authenticate", new { appID = " ", finalChallenge = Challenge });
+            Assert.Equal(1, (int)blank["statusCode"]);
+            Assert.Equal(JTokenType.Null, blank["responseData"].Type);
 
             Assert.Equal(2, (int)Authenticate(new byte[32].ToBase64UrlString())["statusCode"]);
 
             Assert.Equal(0, (int)Asm("Deregister", new { appID = AppId, keyID = keyId })["statusCode"]);
             Assert.Equal(2, (int)Authenticate(keyId)["statusCode"]);
+
+            // A registration file that cannot be read is left as it is, and the registration fails.
+            string file = Directory.GetFiles(Constants.ProgramDataDirectory, "*.txt").Single();
+            string stored = File.ReadAllText(file);
+            File.WriteAllText(file, stored.Substring(1));
+            try
+            {
+                Assert.Equal(1, (int)Asm("Register", new { appID = AppId, username = "alice", finalChallenge = Challenge, attestationType = 0x3E08 })["statusCode"]);
+                Assert.Equal(stored.Substring(1), File.ReadAllText(file));
+            }
+            finally
+            {
+                File.WriteAllText(file, stored);
+            }
         }
 
         [Fact]

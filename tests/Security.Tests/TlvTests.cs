@@ -25,6 +25,11 @@ namespace Security.Tests
             Assert.Equal(new byte[] { 2, 3 }, tlv.GetBytes(0x2810, 1));
             Assert.Equal(1, tlv.GetTagCount(0x2801));
             Assert.Null(tlv.GetBytes(0x2801));
+            Assert.Equal(Tlv(0x2801), new TlvHelper(Tlv(0x2801)).ToBytes());
+
+            // Only a first element that spans the buffer is a container.
+            var flat = new TlvHelper(Tlv(0x2808, 0, 0).Concat(Tlv(0x2810, Tlv(0x2801, 5))).ToArray(), true);
+            Assert.Equal(Tlv(0x2801, 5), flat.GetBytes(0x2810));
         }
 
         [Fact]

@@ -111,6 +111,8 @@ namespace Security.Tests
             Assert.Equal(ErrorCode.NO_SUITABLE_AUTHENTICATOR, Register(Accept(new MatchCriteria { aaid = aaid }, matchingDisallowed), out response));
             var otherDisallowed = new MatchCriteria { vendorID = new List<string> { "1234" } };
             Assert.Equal(ErrorCode.NO_ERROR, Register(Accept(new MatchCriteria { aaid = aaid }, otherDisallowed), out response));
+            var algorithmDisallowed = new MatchCriteria { authenticationAlgorithms = new List<ushort> { 1 } };
+            Assert.Equal(ErrorCode.NO_SUITABLE_AUTHENTICATOR, Register(Accept(new MatchCriteria { aaid = aaid }, algorithmDisallowed), out response));
         }
 
         [Fact]

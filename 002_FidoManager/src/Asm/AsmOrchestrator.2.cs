@@ -184,8 +184,7 @@ namespace FidoManager.Asm
 
                     m_Log.DebugFormat("GET_INFO Status code={0}", statusCode);
 
-                    // A non-OK status still falls through to return OK, leaving
-                    // getInfoOut.Authenticators null.
+                    // A non-OK status is returned as ERROR, with getInfoOut.Authenticators null.
                     if (statusCode == (ushort)StatusCode.UAF_ASM_STATUS_OK)
                     {
                         byte version = respTlvHelper.GetByte(0x280E, 0);
@@ -205,9 +204,8 @@ namespace FidoManager.Asm
                             authInfo.asmVersions[0] = m_AsmVersion;
                             authMetaData.AuthenticatorVersion = 0x0100;
 
-                            // Always reads occurrence 0, so with several records every slot is
-                            // filled from the first one.
-                            byte[] authInfoTlv = respTlvHelper.GetBytes(TagsEnum.TAG_UAFV1_AUTHENTICATOR_INFO, 0);
+                            // Each slot is filled from its own record.
+                            byte[] authInfoTlv = respTlvHelper.GetBytes(TagsEnum.TAG_UAFV1_AUTHENTICATOR_INFO, i);
 
                             if (authInfoTlv == null)
                             {
@@ -314,6 +312,10 @@ namespace FidoManager.Asm
                             }
                         }
 
+                    }
+                    else
+                    {
+                        return StatusCode.UAF_ASM_STATUS_ERROR;
                     }
                 }
                 else

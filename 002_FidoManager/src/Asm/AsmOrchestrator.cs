@@ -139,7 +139,9 @@ namespace FidoManager.Asm
             }
 			catch (Exception ex)
 			{
+				// Thrown on, so the caller does not report a change that was not stored.
 				m_Log.Error("Error Writing serialized data", ex);
+				throw;
 			}
 		}
 
@@ -162,7 +164,9 @@ namespace FidoManager.Asm
 			}
 			catch (Exception ex)
 			{
+				// Thrown on, so a file that cannot be read is never overwritten by a save.
 				m_Log.Error("Error reading serialized data", ex);
+				throw;
 			}
 		}
 	}

@@ -46,7 +46,7 @@ namespace FidoManager.Asm
 
                 // When nested is set and the first element spans the rest of the buffer, its
                 // header is skipped and parsing goes on inside it.
-                if (nested && curIndex + length == tlv.Length)
+                if (nested && curIndex == BYTES_IN_TAG + BYTES_IN_LENGTH && curIndex + length == tlv.Length)
                 {
                     tag = BitConverter.ToUInt16(tlv, curIndex);
                     curIndex += BYTES_IN_TAG;
@@ -217,8 +217,9 @@ namespace FidoManager.Asm
                 foreach (var val in kvList.Value)
                 {
                     // Each value adds a 4-byte header; a 3-byte value, for example, takes 7 bytes.
+                    // A parsed zero-length value is null and takes the header alone.
                     len += headerLen;
-                    len += val.Length;
+                    len += val?.Length ?? 0;
                 }
             }
 
@@ -232,9 +233,9 @@ namespace FidoManager.Asm
                     Array.Copy(BitConverter.GetBytes(kvList.Key), 0, result, curIndex, 2);
                     // The length is cast to 16 bits, so values of 65536 bytes or more get a wrong
                     // length.
-                    Array.Copy(BitConverter.GetBytes((UInt16)val.Length), 0, result, curIndex + 2, 2);
-                    Array.Copy(val, 0, result, curIndex + headerLen, val.Length);
-                    curIndex += (headerLen + val.Length);
+                    Array.Copy(BitConverter.GetBytes((UInt16)(val?.Length ?? 0)), 0, result, curIndex + 2, 2);
+                    Array.Copy(val ?? new byte[0], 0, result, curIndex + headerLen, val?.Length ?? 0);
+                    curIndex += (headerLen + (val?.Length ?? 0));
                 }
             }
 

@@ -522,7 +522,7 @@ namespace FidoManager.Client
             {
                 var response = await httpRequest.GetAsync(endpoint);
                 if (response != null && response.IsSuccessStatusCode &&
-                    response.Content.Headers.ContentType.ToString() == "application/fido.trusted-apps+json")
+                    response.Content.Headers.ContentType?.MediaType == "application/fido.trusted-apps+json")
                 {
                     responseData = await response.Content.ReadAsStringAsync();
                     break;
@@ -833,11 +833,11 @@ namespace FidoManager.Client
                     foreach (var matchCriteriaRow in policies.disallowed)
                     {
                         // A disallowed row with no populated field is skipped, so an all-empty row
-                        // never removes anything. authenticationAlgorithms, attestationTypes and
-                        // tcDisplay alone do not make a row count here.
+                        // never removes anything.
                         if (matchCriteriaRow.aaid != null || matchCriteriaRow.vendorID != null || matchCriteriaRow.keyIDs != null ||
                             matchCriteriaRow.userVerification != 0 || matchCriteriaRow.keyProtection != 0 || matchCriteriaRow.matcherProtection != 0 ||
-                            matchCriteriaRow.attachmentHint != 0 || matchCriteriaRow.assertionSchemes != null || matchCriteriaRow.attachmentHint != 0 ||
+                            matchCriteriaRow.attachmentHint != 0 || matchCriteriaRow.assertionSchemes != null || matchCriteriaRow.tcDisplay != 0 ||
+                            matchCriteriaRow.authenticationAlgorithms != null || matchCriteriaRow.attestationTypes != null ||
                             matchCriteriaRow.authenticatorVersion != 0 || matchCriteriaRow.exts != null)
                         {
                             // Every field the row sets must match for the authenticator to be
