@@ -24,8 +24,8 @@ namespace Ita.Wamp
         protected event EventHandler<MessageError> ErrorReceived;
 
         /// <summary>
-        /// Maps each subscription id to its topic, and both are unique per session. The duplicate
-        /// check compares topics case-sensitively.
+        /// Maps each subscription id to its topic, and both are unique per session. Topics are kept
+        /// in lowercase, as handlers are matched.
         /// </summary>
         protected Dictionary<ulong, string> SubscribedTopics = new Dictionary<ulong, string>();
 
@@ -98,12 +98,12 @@ namespace Ita.Wamp
             }
             else
             {
-                // This also catches a null from the factory, in which case message.RequestId
-                // throws a NullReferenceException.
+                // This also catches a null from the factory, for a type it does not map; that
+                // error carries request id 0.
                 SendMessage(new MessageError
                 {
                     ErrorType = WampMessageType.Error,
-                    RequestId = message.RequestId,                  
+                    RequestId = message?.RequestId ?? 0,                  
                     Error = "wamp.error.invalid_payload",
                     Details = new Dictionary<string, Newtonsoft.Json.Linq.JToken> { { "message", "Unknown or unsupported message type." } }
                 });
@@ -178,7 +178,7 @@ namespace Ita.Wamp
         {
             // One subscription per topic is allowed. A second request for the same topic gets an
             // invalid-topic error.
-            if (SubscribedTopics.ContainsValue(subscription.Topic))
+            if (SubscribedTopics.ContainsValue(subscription.Topic.ToLowerInvariant()))
             {
                 SendMessage(new MessageError
                 {
@@ -212,7 +212,7 @@ namespace Ita.Wamp
             while (SubscribedTopics.ContainsKey(subscriptionId))
                 subscriptionId = Intel.Ita.Helpers.GenerateRandomWampId();
 
-            SubscribedTopics.Add(subscriptionId, subscription.Topic);
+            SubscribedTopics.Add(subscriptionId, subscription.Topic.ToLowerInvariant());
 
             // SUBSCRIBED is sent before the handler runs, so the client knows the id before any
             // event the handler may send immediately.

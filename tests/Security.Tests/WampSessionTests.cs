@@ -21,6 +21,12 @@ namespace Security.Tests
                 return new MessageResult(call) { Arguments = call.Arguments.Cast<object>().ToList() };
             }
 
+            [CallHandler("test/keywords")]
+            public MessageResult Keywords(MessageCall call)
+            {
+                return new MessageResult(call) { ArgumentsKw = new Dictionary<string, JToken> { { "a", 1 } } };
+            }
+
             [SubscribeHandler("test/topic")]
             public void Subscribe(SubscriptionInfo info) { }
         }
@@ -62,6 +68,22 @@ namespace Security.Tests
             Assert.Equal(48, (int)error[1]);
             Assert.Equal(8, (int)error[2]);
             Assert.Equal("wamp.error.no_such_procedure", (string)error[4]);
+
+            var keywords = Send(session, "[48, 9, {}, \"test.keywords\", []]");
+            Assert.Equal("[50,9,{},[],{\"a\":1}]", keywords.ToString(Newtonsoft.Json.Formatting.None));
+
+            var publish = Send(session, "[16, 10, {}, \"test.topic\", []]");
+            Assert.Equal(8, (int)publish[0]);
+            Assert.Equal("wamp.error.invalid_payload", (string)publish[4]);
+        }
+
+        [Fact]
+        public void InboundErrorNamesTheRequestItAnswers()
+        {
+            var error = (MessageError)MessageFactory.CreateMessage(new WampSharp.Binding.JTokenJsonBinding().Parse("[8, 48, 77, {}, \"app.error\"]"));
+
+            Assert.Equal(WampSharp.Core.Message.WampMessageType.Call, error.ErrorType);
+            Assert.Equal(77ul, error.RequestId);
         }
 
         [Fact]
@@ -111,7 +133,7 @@ namespace Security.Tests
         public void FactoryRefusesSecondHandlerAndWrongSignature()
         {
             var factory = new SessionFactory<Session>();
-            Assert.Equal(1, factory.RegisterCallHandler(new Handlers()));
+            Assert.Equal(2, factory.RegisterCallHandler(new Handlers()));
 
             Assert.Throws<HandlerAlreadyRegisteredException>(() => factory.RegisterCallHandler(new Handlers()));
             Assert.Throws<MethodSignatureMismatchException>(() => factory.RegisterCallHandler(new WrongSignature()));

@@ -24,9 +24,9 @@ namespace Ita.Wamp.Messages
         public MessageError(WampMessage<JToken> wampMessage) : base(WampMessageType.Error)
         {
             if(Enum.IsDefined(typeof(WampMessageType), (int)wampMessage.Arguments[(int)ArgumentIndex.MessageType]))
-                base.MessageType = (WampMessageType)(int)wampMessage.Arguments[(int)ArgumentIndex.MessageType];
+                ErrorType = (WampMessageType)(int)wampMessage.Arguments[(int)ArgumentIndex.MessageType];
             else
-                base.MessageType = unchecked((WampMessageType)(-404));
+                ErrorType = unchecked((WampMessageType)(-404));
 
             RequestId = (ulong)wampMessage.Arguments[(int)ArgumentIndex.RequestId];
 
@@ -57,10 +57,10 @@ namespace Ita.Wamp.Messages
 
             args.Add(Error);
 
-            // WAMP requires positional arguments whenever keyword arguments are sent. So a null
-            // Arguments is emitted as a placeholder if only keyword arguments exist.
+            // WAMP requires positional arguments whenever keyword arguments are sent. So an empty
+            // list stands in for a null Arguments if only keyword arguments exist.
             if ((Arguments != null && Arguments.Count > 0) || (ArgumentsKw != null && ArgumentsKw.Count > 0))
-                args.Add(Arguments);
+                args.Add(Arguments ?? new List<JToken>());
 
             if (ArgumentsKw != null && ArgumentsKw.Count > 0)
                 args.Add(ArgumentsKw);

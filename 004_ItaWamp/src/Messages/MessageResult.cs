@@ -38,9 +38,9 @@ namespace Ita.Wamp.Messages
                 args.Add(new JObject());
 
             // Positional arguments are written whenever keyword arguments follow, keeping the WAMP
-            // field positions intact.
+            // field positions intact; an empty list stands in for a null Arguments.
             if ((Arguments != null && Arguments.Count > 0) || (ArgumentsKw != null && ArgumentsKw.Count > 0))
-                args.Add(Arguments);
+                args.Add(Arguments ?? new List<object>());
 
             if (ArgumentsKw != null && ArgumentsKw.Count > 0)
                 args.Add(ArgumentsKw);
