@@ -199,10 +199,14 @@ namespace Intel.Ita
                     inst.mOnConnectionStateChange((ConnectionState)state);
             }
 
-            // On disconnect every open WAMP session is told to close.
+            // On disconnect every open WAMP session is told to close, from a copy taken under the
+            // lock.
             if (state == Intel.ItaLib.ConnectionState.NotConnected)
             {
-                foreach (var session in mWampSessions.Values)
+                List<WampSession> sessions;
+                lock (mWampSessions)
+                    sessions = mWampSessions.Values.ToList();
+                foreach (var session in sessions)
                 {
                     session.CloseSession("Connection closed");
                 }
@@ -363,10 +367,14 @@ namespace Intel.Ita
 
         void InternalProcessHttpRequest(UInt64 RequestId, String VerbIn, String ResourceIn, String HeadersIn, String ContentIn, String CroppedUri)
         {
-            // The endpoint must have been registered with a non-null HTTP factory; the cast yields
-            // null for transactions that are not string-typed.
-            IHttpTransaction factoryTransaction = mHttpTransactionFactories[CroppedUri].GetHttpTransaction();
+            // An endpoint without an HTTP factory, such as an auth or WAMP-only one, or a
+            // transaction that is not string-typed, leaves the request unanswered like an
+            // unregistered path.
+            mHttpTransactionFactories.TryGetValue(CroppedUri, out IHttpTransactionFactory factory);
+            IHttpTransaction factoryTransaction = factory?.GetHttpTransaction();
             HttpTransaction<string> transaction = factoryTransaction as HttpTransaction<string>;
+            if (transaction == null)
+                return;
             InternalSendHttpResponseAcceptor acceptor = new InternalSendHttpResponseAcceptor(RequestId);
             // The acceptor carries the request id, so the response can be sent later from any
             // thread.
@@ -428,8 +436,19 @@ namespace Intel.Ita
             return 0;
         }
 
+        /// <summary>
+        /// Forgets the closed session in both maps.
+        /// </summary>
         static int InternalStaticProcessWampConnectionFinalize(UInt64 SessionId, String Details, String Reason)
         {
+            lock (mWampSessions)
+            {
+                if (mWampSessions.TryGetValue(SessionId, out WampSession session))
+                {
+                    mWampSessions.Remove(SessionId);
+                    mWampSessionsReverse.Remove(session);
+                }
+            }
             return 0;
         }
 

@@ -1,6 +1,10 @@
 using System;
+using System.Collections;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Intel.Ita;
 using Newtonsoft.Json.Linq;
 using ProviderManager;
@@ -31,9 +35,14 @@ namespace Security.Tests
         [Fact]
         public void WampWelcomesThenRoutesCalls()
         {
+            var sessions = (IDictionary)typeof(ItaService).GetField("mWampSessions", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            ulong sessionId;
             using (var socket = ServiceFixture.Wamp())
             {
-                Assert.Equal(2, (int)JArray.Parse(ServiceFixture.Exchange(socket, "[1,\"realm1\",{\"roles\":{\"caller\":{}}}]"))[0]);
+                var welcome = JArray.Parse(ServiceFixture.Exchange(socket, "[1,\"realm1\",{\"roles\":{\"caller\":{}}}]"));
+                Assert.Equal(2, (int)welcome[0]);
+                sessionId = (ulong)welcome[1];
+                Assert.True(sessions.Contains(sessionId));
 
                 var result = JArray.Parse(ServiceFixture.Exchange(socket, "[48,1,{},\"security.asminit\",[\"hello\"]]"));
                 Assert.Equal(50, (int)result[0]);
@@ -43,6 +52,21 @@ namespace Security.Tests
                 Assert.Equal(8, (int)error[0]);
                 Assert.Equal("wamp.error.no_such_procedure", (string)error[4]);
             }
+
+            // A closed connection's session is forgotten.
+            for (int i = 0; i < 50 && sessions.Contains(sessionId); i++)
+                Thread.Sleep(100);
+            Assert.False(sessions.Contains(sessionId));
+        }
+
+        [Fact]
+        public void PathsWithoutAnHttpTransactionAreLeftToTheHost()
+        {
+            var wampOnly = Task.Run(() => ServiceFixture.Send(HttpMethod.Get, "security"));
+            var authOnly = Task.Run(() => ServiceFixture.Send(HttpMethod.Get, "auth/belririxment/token"));
+
+            Assert.Equal(HttpStatusCode.GatewayTimeout, wampOnly.Result.StatusCode);
+            Assert.Equal(HttpStatusCode.GatewayTimeout, authOnly.Result.StatusCode);
         }
 
         [Fact]
