@@ -423,8 +423,11 @@ namespace Intel.Ita
             if (AlreadyRegistered)
                 return 0;
             // The send hook is attached before the session is stored, so a message it sends at
-            // once still finds no id and is dropped.
-            WampSession session = mWampSessionFactories[Entity].GetWampSession(encoding);
+            // once still finds no id and is dropped. An endpoint without a WAMP factory gets no
+            // session, so its messages are dropped too.
+            WampSession session = mWampSessionFactories[Entity]?.GetWampSession(encoding);
+            if (session == null)
+                return 0;
             session.ProcessSendMessage += InternalStaticProcessWampMsgSend;
             lock (mWampSessions)
             {

@@ -31,9 +31,9 @@ namespace Ita.Wamp.Messages
                 args.Add(new JObject());
 
             // As with errors, positional arguments are written whenever keyword arguments follow,
-            // even if they are null or empty.
+            // even if they are empty; an empty list stands in for a null Arguments.
             if ((Arguments != null && Arguments.Count > 0) || (ArgumentsKw != null && ArgumentsKw.Count > 0))
-                args.Add(Arguments);
+                args.Add(Arguments ?? new List<object>());
 
             if (ArgumentsKw != null && ArgumentsKw.Count > 0)
                 args.Add(ArgumentsKw);
