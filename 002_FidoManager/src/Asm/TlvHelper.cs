@@ -230,12 +230,13 @@ namespace FidoManager.Asm
             {
                 foreach (var val in kvList.Value)
                 {
+                    byte[] value = val ?? new byte[0];
                     Array.Copy(BitConverter.GetBytes(kvList.Key), 0, result, curIndex, 2);
                     // The length is cast to 16 bits, so values of 65536 bytes or more get a wrong
                     // length.
-                    Array.Copy(BitConverter.GetBytes((UInt16)(val?.Length ?? 0)), 0, result, curIndex + 2, 2);
-                    Array.Copy(val ?? new byte[0], 0, result, curIndex + headerLen, val?.Length ?? 0);
-                    curIndex += (headerLen + (val?.Length ?? 0));
+                    Array.Copy(BitConverter.GetBytes((UInt16)value.Length), 0, result, curIndex + 2, 2);
+                    Array.Copy(value, 0, result, curIndex + headerLen, value.Length);
+                    curIndex += (headerLen + value.Length);
                 }
             }
 
