@@ -241,9 +241,9 @@ namespace Intel.ItaLib
                     else if (Regex.IsMatch(message, @"^\s*\[\s*1\s*,"))
                     {
                         s_Sockets[sessionId] = socket;
-                        SendWampMessage(sessionId, "[2," + sessionId + ",{\"roles\":{\"broker\":{},\"dealer\":{}}}]");
                         welcomed = true;
                         OnWampConnectionInit?.Invoke(sessionId, 0, sessionId << 20, endpoint);
+                        SendWampMessage(sessionId, "[2," + sessionId + ",{\"roles\":{\"broker\":{},\"dealer\":{}}}]");
                     }
                     else
                     {

@@ -91,9 +91,14 @@ namespace Security.Tests
             for (int i = 0; i < 150 && LastWatcherEvent() != Watching; i++)
                 Thread.Sleep(200);
             string blobPath = ModuleConstants.BlobDirectory + ModuleConstants.AppletBlobFileName;
-            File.WriteAllText(blobPath, "changed");
+            // That line is logged just before the watcher is switched on, so the blob is written
+            // again each second until the watcher reports the change.
             for (int i = 0; i < 30 && LastWatcherEvent() != Changed; i++)
+            {
+                if (i % 10 == 0)
+                    File.WriteAllText(blobPath, "changed");
                 Thread.Sleep(100);
+            }
 
             Assert.Equal(Changed, LastWatcherEvent());
             WaitForCaps();
