@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using Intel.Pabe.Factor;
 
 namespace BCAXInterface
@@ -15,7 +14,7 @@ namespace BCAXInterface
         /// of bypassing them.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Managed cleanup runs only on explicit disposal, never from a finalizer.
             if (disposing)
@@ -28,7 +27,7 @@ namespace BCAXInterface
                 }
                 finally
                 {
-                    ((IDisposable)m_FidoProvider).Dispose();
+                    m_FidoProvider.Dispose();
                 }
             }
         }
