@@ -141,7 +141,7 @@ namespace FidoManager.Asm
         /// <param name="callerID">Unique name of a RP/relying party application that is requesting a UAF key operation</param>
         /// <param name="appID">Unique name of a 'FacetID' (website) requesting a UAF key operation</param>
         /// <returns>Returns a 32-byte unique access token value used to access UAF keys per section 3.4.2.4 of UAFASM reference</returns>
-        private static byte[] ConstructKeyHandleAccesToken(string appID, string callerID)
+        private static byte[] ConstructKeyHandleAccessToken(string appID, string callerID)
         {
             // The token is SHA-256 over appID bytes, then the AsmToken bytes, then the current
             // user's SID string, so it differs per app, per token and per Windows user; callerID
@@ -371,7 +371,7 @@ namespace FidoManager.Asm
             }
 
             //Construct KeyHandleAccesstoken per section 3.4.2.4 of UAF-ASMProtocol-v.1.0.pdf
-            byte[] HandleKeyAccessToken = ConstructKeyHandleAccesToken(registerIn.appID, null);
+            byte[] keyHandleAccessToken = ConstructKeyHandleAccessToken(registerIn.appID, null);
             
             // The authenticator receives the SHA-256 of the decoded finalChallenge, not the
             // challenge itself.
@@ -392,7 +392,7 @@ namespace FidoManager.Asm
             //attestationType
             registerCmdTlv.Add(TagsEnum.TAG_UAFV1_ATTESTATION_TYPE, registerIn.attestationType);
             //keyHandle - 32 byte to be used as callerID
-            registerCmdTlv.Add(TagsEnum.TAG_UAFV1_KEY_HANDLE_ACCESS_TOKEN, HandleKeyAccessToken);
+            registerCmdTlv.Add(TagsEnum.TAG_UAFV1_KEY_HANDLE_ACCESS_TOKEN, keyHandleAccessToken);
 
             // Without provisioned sealed data the authenticator cannot be used, so the command is
             // never sent.
@@ -514,7 +514,7 @@ namespace FidoManager.Asm
                 }
 
                 //Construct KeyHandleAccesstoken per section 3.4.2.4 of UAF-ASMProtocol-v.1.0.pdf
-                byte[] HandleKeyAccessToken = ConstructKeyHandleAccesToken(authIn.appID, null);
+                byte[] keyHandleAccessToken = ConstructKeyHandleAccessToken(authIn.appID, null);
                 byte[] finalChallengeHash = SHA256.Create().ComputeHash(authIn.finalChallenge.FromBase64UrlString());
 
                 if (authMetaData.AuthInfo.isSecondFactorOnly)
@@ -546,7 +546,7 @@ namespace FidoManager.Asm
                     }
                 }
                 //keyHandle
-                signCmdTlv.Add(TagsEnum.TAG_UAFV1_KEY_HANDLE_ACCESS_TOKEN, HandleKeyAccessToken);
+                signCmdTlv.Add(TagsEnum.TAG_UAFV1_KEY_HANDLE_ACCESS_TOKEN, keyHandleAccessToken);
 
                 // Only the first matching stored handle is sent, even when several match or
                 // MaxKeyHandles allows more.
@@ -660,7 +660,7 @@ namespace FidoManager.Asm
             AuthenticatorInfo authInfo = authMetaData.AuthInfo;
 
             //Construct KeyHandleAccesstoken per section 3.4.2.4 of UAF-ASMProtocol-v.1.0.pdf
-            byte[] HandleKeyAccessToken = ConstructKeyHandleAccesToken(deregisterIn.appID, null);
+            byte[] keyHandleAccessToken = ConstructKeyHandleAccessToken(deregisterIn.appID, null);
 
             //Check user verify to see if the user has enrolled
             if ((authInfo.userVerification & (uint)USER_VERIFY_NONE) != (uint)USER_VERIFY_NONE)
@@ -680,9 +680,9 @@ namespace FidoManager.Asm
         /// <summary>
         /// Always reports OK with an empty result; the stored registrations are not read.
         /// </summary>
-        public StatusCode GetRegistrations(ushort authenticatorIndex, out GetRegistrationsOut getRestriationsOut)
+        public StatusCode GetRegistrations(ushort authenticatorIndex, out GetRegistrationsOut getRegistrationsOut)
         {
-            getRestriationsOut = new GetRegistrationsOut();
+            getRegistrationsOut = new GetRegistrationsOut();
 
             return StatusCode.UAF_ASM_STATUS_OK;
         }

@@ -15,7 +15,7 @@ namespace FidoManager.Asm
 
         public static byte[] GetToken()
         {
-            byte[] HostKeyInfo = null;
+            byte[] hostKeyInfo = null;
 
             try
             {
@@ -41,7 +41,7 @@ namespace FidoManager.Asm
                 m_Log.DebugFormat("Key UniqueName = {0}", keyPair.UniqueName);
 
                 // Exports the private key blob; null is returned when any step fails.
-                HostKeyInfo = keyPair.Export(CngKeyBlobFormat.EccPrivateBlob);
+                hostKeyInfo = keyPair.Export(CngKeyBlobFormat.EccPrivateBlob);
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
@@ -52,7 +52,7 @@ namespace FidoManager.Asm
                 m_Log.Error("Exception Getting Token", ex);
             }
 
-            return HostKeyInfo;
+            return hostKeyInfo;
         }
     }
 }

@@ -10,12 +10,12 @@ namespace FidoManager.Asm
     {
         private static readonly log4net.ILog m_Log = log4net.LogManager.GetLogger(typeof(FidoBCA));
 
-        private FidoProvider m_FidoPro;
+        private FidoProvider m_FidoProvider;
 
         public FidoBCA()
         {
 
-            m_FidoPro = new FidoProvider();
+            m_FidoProvider = new FidoProvider();
         }
 
         public byte[] SendUAFCommand(byte[] uafCommand)
@@ -23,7 +23,7 @@ namespace FidoManager.Asm
             // A null command throws here, before the provider is called.
             m_Log.DebugFormat("Sending UAF Command with length: {0}", uafCommand.Length);
 
-            return m_FidoPro.ProcessCommand(uafCommand);
+            return m_FidoProvider.ProcessCommand(uafCommand);
         }
     }
 

@@ -19,7 +19,7 @@ namespace FidoManager.Asm
 
         FidoManager.Uaf.Asm.StatusCode Deregister(ushort authenticatorIndex, FidoManager.Uaf.Asm.DeregisterIn deregisterIn);
 
-        FidoManager.Uaf.Asm.StatusCode GetRegistrations(ushort authenticatorIndex, out FidoManager.Uaf.Asm.GetRegistrationsOut getRestriationsOut);
+        FidoManager.Uaf.Asm.StatusCode GetRegistrations(ushort authenticatorIndex, out FidoManager.Uaf.Asm.GetRegistrationsOut getRegistrationsOut);
 
         FidoManager.Uaf.Asm.StatusCode OpenSettings(ushort authenticatorIndex);
     }

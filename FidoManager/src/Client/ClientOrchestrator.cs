@@ -173,9 +173,9 @@ namespace FidoManager.Client
                     return ErrorCode.NO_SUITABLE_AUTHENTICATOR;
 
                 // FacetId: This is derived from the corresponding Relying Party (RP) security domain for the application.
-                ErrorCode result2 = ObtainFacetId(regData.header, webOrigin, out string facetId);
-                if (result2 != ErrorCode.NO_ERROR)
-                    return result2;
+                ErrorCode facetResult = ObtainFacetId(regData.header, webOrigin, out string facetId);
+                if (facetResult != ErrorCode.NO_ERROR)
+                    return facetResult;
 
                 // The final challenge is built only after ObtainFacetId, because that call may
                 // fill an empty appID in the header.
@@ -265,9 +265,9 @@ namespace FidoManager.Client
                 }
 
                 // FacetId: This is derived from the corresponding Relying Party (RP) security domain for the application.
-                ErrorCode result2 = ObtainFacetId(request.header, webOrigin, out string facetID);
-                if (result2 != ErrorCode.NO_ERROR)
-                    return result2;
+                ErrorCode facetResult = ObtainFacetId(request.header, webOrigin, out string facetID);
+                if (facetResult != ErrorCode.NO_ERROR)
+                    return facetResult;
 
                 IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
 
@@ -279,11 +279,11 @@ namespace FidoManager.Client
                         return ErrorCode.NO_SUITABLE_AUTHENTICATOR;
 
                     // Create final challenge
-                    var finalChallege = CreateFinalChallenge(request.header.appID, request.challenge, facetID, null);
+                    var finalChallenge = CreateFinalChallenge(request.header.appID, request.challenge, facetID, null);
                     var authenticateIn = new AuthenticateIn
                     {
                         appID = request.header.appID,
-                        finalChallenge = finalChallege,
+                        finalChallenge = finalChallenge,
                         transaction = request.transaction
                     };
 
@@ -303,7 +303,7 @@ namespace FidoManager.Client
                         response = new AuthenticationResponse
                         {
                             header = request.header,
-                            fcParams = finalChallege,
+                            fcParams = finalChallenge,
                             assertions = new List<AuthenticatorSignAssertion>()
                             {
                                 new AuthenticatorSignAssertion()
@@ -448,7 +448,7 @@ namespace FidoManager.Client
                     else
                     {
                         // Make an HTTP request to appId location - e.g. http://fido.example.com/appid
-                        string trustedFacetsResult = GetTurstedFacetsFromRP(appIDUri).Result;
+                        string trustedFacetsResult = GetTrustedFacetsFromRP(appIDUri).Result;
                         // A null body means no response with the expected content type was
                         // received within the allowed redirects. The method then falls through to
                         // UNTRUSTED_FACET_ID.
@@ -503,7 +503,7 @@ namespace FidoManager.Client
             return ErrorCode.UNTRUSTED_FACET_ID;
         }
 
-        private static async Task<string> GetTurstedFacetsFromRP(Uri endpoint)
+        private static async Task<string> GetTrustedFacetsFromRP(Uri endpoint)
         {
             HttpClientHandler handler = new HttpClientHandler
             {
