@@ -167,7 +167,7 @@ namespace FidoManager.Asm
             try
             {
                 //send Command TLV to authenticator
-                TlvHelper tlvHelper = new TlvHelper((ushort)0x3401);
+                TlvHelper tlvHelper = new TlvHelper(0x3401);
                 byte[] cmdData = tlvHelper.ToBytes();
 
                 byte[] response = m_FidoManager.SendUAFCommand(cmdData);
@@ -180,7 +180,7 @@ namespace FidoManager.Asm
 
                     // A missing status tag reads as 0, which equals UAF_ASM_STATUS_OK, so an
                     // absent status is treated as success.
-                    ushort statusCode = respTlvHelper.GetUint16(TagsEnum.TAG_UAFV1_STATUS_CODE, (ushort)0);
+                    ushort statusCode = respTlvHelper.GetUint16(TagsEnum.TAG_UAFV1_STATUS_CODE, 0);
 
                     m_Log.DebugFormat("GET_INFO Status code={0}", statusCode);
 
@@ -269,7 +269,7 @@ namespace FidoManager.Asm
 
                             authInfo.assertionScheme = tlvAuthInfo.GetString(TagsEnum.TAG_ASSERTION_SCHEME, 0);
                             
-                            byte[] attTypesTlv = tlvAuthInfo.GetBytes(0x2807, 0);
+                            byte[] attTypesTlv = tlvAuthInfo.GetBytes(TagsEnum.TAG_UAFV1_ATTESTATION_TYPE, 0);
 
                             if (attTypesTlv != null)
                             {
@@ -361,7 +361,7 @@ namespace FidoManager.Asm
             AuthenticatorInfo authInfo = authMetaData.AuthInfo;
 
             //Check user verify to see if the user has enrolled
-            if ((authInfo.userVerification & (uint)USER_VERIFY_NONE) != (uint)USER_VERIFY_NONE)
+            if ((authInfo.userVerification & USER_VERIFY_NONE) != USER_VERIFY_NONE)
             {   
                 //Default check of verify in this implementation is "Non"
                 //Check if user is enrrolled
@@ -418,10 +418,10 @@ namespace FidoManager.Asm
                     // Fail-if-unknown extensions go under 0x3E11 and the others under 0x3E12, so
                     // the authenticator can tell which ones it may ignore.
                     if(ext.fail_if_unknown)
-                        registerCmdTlv.Add((ushort)0x3E11, extTlvHelper.ToBytes());
+                        registerCmdTlv.Add(0x3E11, extTlvHelper.ToBytes());
                     
                     else
-                        registerCmdTlv.Add((ushort)0x3E12, extTlvHelper.ToBytes());
+                        registerCmdTlv.Add(0x3E12, extTlvHelper.ToBytes());
 
                     // A binding extension also appends the server challenge; serverChallenge must
                     // then be non-null or the decode throws.
@@ -434,7 +434,7 @@ namespace FidoManager.Asm
             
             TlvHelper cmdTlvHelper = new TlvHelper();
             // The parameters are wrapped in a 0x3402 container that marks the command type.
-            cmdTlvHelper.Add((ushort)0x3402, registerCmdTlv.ToBytes());
+            cmdTlvHelper.Add(0x3402, registerCmdTlv.ToBytes());
         
             byte[] responseData = m_FidoManager.SendUAFCommand(cmdTlvHelper.ToBytes());
 
@@ -442,7 +442,7 @@ namespace FidoManager.Asm
             {
                 TlvHelper responseTlv = new TlvHelper(responseData, true);
 
-                ushort statusCode = responseTlv.GetUint16(TagsEnum.TAG_UAFV1_STATUS_CODE, (ushort)0);
+                ushort statusCode = responseTlv.GetUint16(TagsEnum.TAG_UAFV1_STATUS_CODE, 0);
 
                 if (statusCode == (ushort)StatusCode.UAF_ASM_STATUS_OK)
                 {
@@ -452,7 +452,7 @@ namespace FidoManager.Asm
                     // fail; nothing here catches it, unlike in GetInfo.
                     byte[] assertion = responseTlv.GetBytes(0x280F, 0);
                     registerOut.assertion = assertion.ToBase64UrlString();
-                    TlvHelper tlvAssertion = new TlvHelper(assertion, true/*containsConteiner*/);
+                    TlvHelper tlvAssertion = new TlvHelper(assertion, true/*containsContainer*/);
   
                     byte[] regAssertionTlv = tlvAssertion.GetBytes(0x3E03, 0);
 
@@ -464,8 +464,8 @@ namespace FidoManager.Asm
 
                     TlvHelper tlvRegAssertion = new TlvHelper(regAssertionTlv, /*containsContainer*/false);
 
-                    // The key handle and registration data are stored in memory only, keyed by
-                    // appID; they are lost when the process ends.
+                    // The key handle and key ID are stored under appID in the current user's
+                    // registration file.
                     authMetaData.RegistrationData.Add(registerIn.appID, responseTlv.GetBytes(TagsEnum.TAG_UAFV1_KEY_HANDLE, 0), tlvRegAssertion.GetBytes(0x2E09, 0).ToBase64UrlString());
 
                 }
@@ -506,7 +506,7 @@ namespace FidoManager.Asm
                 }
 
                 //Check user verify to see if the user has enrolled
-                if ((authMetaData.AuthInfo.userVerification & (uint)USER_VERIFY_NONE) != (uint)USER_VERIFY_NONE)
+                if ((authMetaData.AuthInfo.userVerification & USER_VERIFY_NONE) != USER_VERIFY_NONE)
                 {
                     m_Log.Error("This is not a Silent Authenticator");
 
@@ -578,9 +578,9 @@ namespace FidoManager.Asm
                         extTlvHelper.Add(TagsEnum.TAG_UAFV1_EXTENSION_DATA, ext.data.FromBase64UrlString());
 
                         if (ext.fail_if_unknown)
-                            signCmdTlv.Add((ushort)0x3E11, extTlvHelper.ToBytes());
+                            signCmdTlv.Add(0x3E11, extTlvHelper.ToBytes());
                         else
-                            signCmdTlv.Add((ushort)0x3E12, extTlvHelper.ToBytes());
+                            signCmdTlv.Add(0x3E12, extTlvHelper.ToBytes());
 
                         if (ext.id == RP_BINDING_REQ_EXT || ext.id == RP_BINDING_AUTH_EXT)
                         {
@@ -591,7 +591,7 @@ namespace FidoManager.Asm
 
                 TlvHelper cmdTlvHelper = new TlvHelper();
                 // 0x3403 marks the SIGN command container.
-                cmdTlvHelper.Add((ushort)0x3403, signCmdTlv.ToBytes());
+                cmdTlvHelper.Add(0x3403, signCmdTlv.ToBytes());
 
                 byte[] responseData = m_FidoManager.SendUAFCommand(cmdTlvHelper.ToBytes());
 
@@ -599,7 +599,7 @@ namespace FidoManager.Asm
                 {
                     TlvHelper responseTlv = new TlvHelper(responseData, true);
 
-                    ushort statusCode = responseTlv.GetUint16(TagsEnum.TAG_UAFV1_STATUS_CODE, (ushort)0);
+                    ushort statusCode = responseTlv.GetUint16(TagsEnum.TAG_UAFV1_STATUS_CODE, 0);
 
                     if (statusCode == (ushort)StatusCode.UAF_ASM_STATUS_OK)
                     {
@@ -644,7 +644,8 @@ namespace FidoManager.Asm
         }
 
         /// <summary>
-        /// Removes the registration from memory only; no command is sent to the authenticator.
+        /// Removes the registration from the current user's registration file; no command is sent
+        /// to the authenticator.
         /// </summary>
         public StatusCode Deregister(ushort authenticatorIndex, DeregisterIn deregisterIn)
         {
@@ -663,7 +664,7 @@ namespace FidoManager.Asm
             byte[] keyHandleAccessToken = ConstructKeyHandleAccessToken(deregisterIn.appID, null);
 
             //Check user verify to see if the user has enrolled
-            if ((authInfo.userVerification & (uint)USER_VERIFY_NONE) != (uint)USER_VERIFY_NONE)
+            if ((authInfo.userVerification & USER_VERIFY_NONE) != USER_VERIFY_NONE)
             {   
                 //Default check of verify in this implementation is "Non"
                 //Check if user is enrrolled

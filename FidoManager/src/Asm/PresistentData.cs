@@ -122,8 +122,7 @@ namespace FidoManager.Asm
 
 		private string GetFilename()
 		{
-			string filename = Constants.ProgramDataDirectory + CreateUserFilename();
-            return (filename);
+			return Constants.ProgramDataDirectory + CreateUserFilename();
 		}
 
 		private void Save()

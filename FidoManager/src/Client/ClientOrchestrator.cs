@@ -729,12 +729,12 @@ namespace FidoManager.Client
                                 if (matchCriteriaRow.userVerification > 0)
                                 {
                                     // Passes on an exact match. It also passes when neither value
-                                    // has bit 1024 set and the two values share at least one bit.
+                                    // has USER_VERIFY_ALL (1024) set and the two values share at least one bit.
                                     // For example, 6 against 2 passes, but 1026 against 1026 | 4
-                                    // fails because bit 1024 forces an exact comparison.
+                                    // fails because USER_VERIFY_ALL forces an exact comparison.
                                     if (!(matchCriteriaRow.userVerification == auth.AuthInfo.userVerification ||
-                                        ((matchCriteriaRow.userVerification & 1024u) == 0 &&
-                                        (auth.AuthInfo.userVerification & 1024u) == 0 &&
+                                        ((matchCriteriaRow.userVerification & AsmOrchestrator.USER_VERIFY_ALL) == 0 &&
+                                        (auth.AuthInfo.userVerification & AsmOrchestrator.USER_VERIFY_ALL) == 0 &&
                                         ((matchCriteriaRow.userVerification & auth.AuthInfo.userVerification) != 0))))
                                     {
                                         return false;
@@ -851,8 +851,8 @@ namespace FidoManager.Client
                                 if (matchCriteriaRow.keyIDs != null && !matchCriteriaRow.keyIDs.Any(id => { return auth.RegistrationData.HasKeyId(id); }))
                                     return false;
                                 if (matchCriteriaRow.userVerification > 0 && !(matchCriteriaRow.userVerification == auth.AuthInfo.userVerification ||
-                                        ((matchCriteriaRow.userVerification & 1024u) == 0 &&
-                                        (auth.AuthInfo.userVerification & 1024u) == 0 &&
+                                        ((matchCriteriaRow.userVerification & AsmOrchestrator.USER_VERIFY_ALL) == 0 &&
+                                        (auth.AuthInfo.userVerification & AsmOrchestrator.USER_VERIFY_ALL) == 0 &&
                                         ((matchCriteriaRow.userVerification & auth.AuthInfo.userVerification) != 0))))
                                     return false;
                                 if (matchCriteriaRow.keyProtection > 0 && ((matchCriteriaRow.keyProtection & auth.AuthInfo.keyProtection) == 0))
