@@ -553,8 +553,8 @@ namespace ProviderManager
 
                         //2. Post the S1 data to the Backend
                         var sigma = new SigmaInfo() { sessionstate = 1, data = Convert.ToBase64String(s1Data)};
-                        byte[] backData1 = await PostDataToBackEnd(sigma);
-                        if (backData1 == null)
+                        byte[] s2Data = await PostDataToBackEnd(sigma);
+                        if (s2Data == null)
                         {
                             // Only backend failures advance the retry counter. Applet-side
                             // failures retry at the aggressive interval with no limit.
@@ -562,10 +562,10 @@ namespace ProviderManager
                             m_Log.Error("ISA Backend FAILED to return S2");
                             return;
                         }
-                        m_Log.Debug(string.Format("We got the S2 from Backend with length : {0} - Send S2 data to Applet and getback m3Data", backData1.Length));
+                        m_Log.Debug(string.Format("We got the S2 from Backend with length : {0} - Send S2 data to Applet and getback m3Data", s2Data.Length));
 
                         //3. Send the S2 returned from backend to the Applet and get back m3Data
-                        byte[] m3Data = PaymentAppletWrapper.ProcessS2GetM3(appletSessionHandle, backData1);
+                        byte[] m3Data = PaymentAppletWrapper.ProcessS2GetM3(appletSessionHandle, s2Data);
                         if (m3Data == null)
                         {
                             m_Log.Error("PaymentAppletWrapper FAILED to get M3");
@@ -576,17 +576,17 @@ namespace ProviderManager
                         //4. Send the m3Data returned from the Applet to the Backend and get back the m4Data
                         sigma.sessionstate = 3;
                         sigma.data = Convert.ToBase64String(m3Data);
-                        byte[] backData2 = await PostDataToBackEnd(sigma);
-                        if (backData2 == null)
+                        byte[] m4Data = await PostDataToBackEnd(sigma);
+                        if (m4Data == null)
                         {
                             m_ProvisioningRetryCounter++;
                             m_Log.Error("ISA Backend FAILED to return M4");
                             return;
                         }
-                        m_Log.Debug(string.Format("We got the m4Data from Backend with length : {0} - Proicess this m4Data to get Sealed Provider Data", backData2.Length));
+                        m_Log.Debug(string.Format("We got the m4Data from Backend with length : {0} - Proicess this m4Data to get Sealed Provider Data", m4Data.Length));
                         
                         //5.Send the M4 data to the Applet and get the sealed provider data
-                        SealedData = PaymentAppletWrapper.ProcessM4ReturnSealedData(appletSessionHandle, backData2);
+                        SealedData = PaymentAppletWrapper.ProcessM4ReturnSealedData(appletSessionHandle, m4Data);
                         if (SealedData != null && SealedData.Length > 0)
                         {
                             m_Log.Debug("We got the SealedData. Woohoo!");
@@ -680,10 +680,10 @@ namespace ProviderManager
                 if (response.IsSuccessStatusCode)
                 {
                     //Data content IS PRESENT
-                    var DataFromBackend = await response.Content.ReadAsStringAsync();
-                    m_Log.DebugFormat("We got the Backend Response", DataFromBackend);
+                    var dataFromBackend = await response.Content.ReadAsStringAsync();
+                    m_Log.DebugFormat("We got the Backend Response", dataFromBackend);
 
-                    var resp = js.Deserialize<SigmaInfo>(DataFromBackend);
+                    var resp = js.Deserialize<SigmaInfo>(dataFromBackend);
                     if(resp != null)
                     {
                         // Invalid Base64 or a null data field throws, which the catch below turns

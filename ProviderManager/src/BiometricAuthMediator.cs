@@ -151,17 +151,17 @@ namespace ProviderManager
             }
         }
 
-        private void AuthProvider_OnAuthResultError(PabeWrapperException Ex)
+        private void AuthProvider_OnAuthResultError(PabeWrapperException error)
         {
             try
             {
-                m_Log.Warn("AuthResult exception: " + Ex.ToString());
+                m_Log.Warn("AuthResult exception: " + error.ToString());
 
                 if (OnBiometricDataAvailable != null)
                 {
                     // Error code 28681 is the only one reported as a token exception, which sets
                     // off reprovisioning in BiometricDataManager.
-                    bool isTokenException = Ex.GetError() == 28681u;
+                    bool isTokenException = error.GetError() == 28681u;
                     OnBiometricDataAvailable(m_SessionId, null, isTokenException);
                 }
             }

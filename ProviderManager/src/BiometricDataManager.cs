@@ -81,7 +81,7 @@ namespace ProviderManager
                 BioData.OnBiometricDataAvailable += bioData_OnBiometricDataAvailable;
 
                 /* Experimental to make a unique session ID in seconds */
-                SessionId = (UInt32)Convert.ToUInt32(NextSecureInt(DateTime.Now.Second, int.MaxValue));
+                SessionId = Convert.ToUInt32(NextSecureInt(DateTime.Now.Second, int.MaxValue));
 
                 m_Log.Debug("Initiate Biometric auth verification flow");
                 BioData.InitiateAuthVerification(SessionId, providerId, providerAuthData);
@@ -172,12 +172,12 @@ namespace ProviderManager
             try
             {
                 m_IdFinger = new IdentifyFinger();
-                IdentifyStatus ret_status = IdentifyStatus.FAILED;
+                IdentifyStatus identifyStatus = IdentifyStatus.FAILED;
                 m_Log.Debug("Calling Identify Finger");
-                ret_status = m_IdFinger.Identify();
+                identifyStatus = m_IdFinger.Identify();
                 // CANCELED, NO_MATCH and SUCCESS leave Status alone; the outcome comes from the
                 // IVA event instead.
-                switch (ret_status)
+                switch (identifyStatus)
                 {
                     case IdentifyStatus.CANCELED:
                         m_Log.Debug(string.Format("Biometric Match Canceled for sessionID : {0}", sessionID));
@@ -260,8 +260,8 @@ namespace ProviderManager
             List<BioFactorInfo> bioFactorInfo = new List<BioFactorInfo>();
             try
             {
-                WinBioBridge ws = new Biometrics.WinBioBridge();
-                m_BiometricUnits = ws.GetFingerPrintUnits();
+                WinBioBridge winBioBridge = new Biometrics.WinBioBridge();
+                m_BiometricUnits = winBioBridge.GetFingerPrintUnits();
                 // Capacity, not Count, is tested, so an empty list that has reserved space still
                 // counts as having units.
                 if (m_BiometricUnits != null && m_BiometricUnits.Capacity > 0)
@@ -302,8 +302,8 @@ namespace ProviderManager
                 {
                     try
                     {
-                        WinBioBridge ws = new Biometrics.WinBioBridge();
-                        m_BiometricUnits = ws.GetFingerPrintUnits();
+                        WinBioBridge winBioBridge = new Biometrics.WinBioBridge();
+                        m_BiometricUnits = winBioBridge.GetFingerPrintUnits();
                     }
                     catch (Exception ex)
                     {
