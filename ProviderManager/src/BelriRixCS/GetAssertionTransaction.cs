@@ -18,7 +18,7 @@ namespace ProviderManager.BelriRixCS
     {
         private static readonly ILog m_Log = LogManager.GetLogger(typeof(GetAssertionTransaction));
         /*
-         * ProcessAssertionRequest
+         * ProcessGetAssertion
          *
          * This function processes the assertion request that was created in the RequestMatchTransaction.
          * 
