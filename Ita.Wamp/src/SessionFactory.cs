@@ -34,7 +34,7 @@ namespace Ita.Wamp
     public int RegisterCallHandler(object handlerInstance)
     {
       var instanceType = handlerInstance.GetType();
-      var methodCount = 0;
+      var endpointCount = 0;
 
       foreach (
         var m in instanceType.GetMethods().Where(m => m.IsDefined(typeof (CallHandlerAttribute))))
@@ -82,12 +82,12 @@ namespace Ita.Wamp
             Method = m
           });
 
-          methodCount++;
+          endpointCount++;
         }
       }
 
       // Counts endpoints, not methods.
-      return methodCount;
+      return endpointCount;
     }
 
     public int RegisterSubscriptionHandler(Type handler)
@@ -98,7 +98,7 @@ namespace Ita.Wamp
     public int RegisterSubscriptionHandler(object handlerInstance)
     {
       var instanceType = handlerInstance.GetType();
-      var methodCount = 0;
+      var endpointCount = 0;
 
       #region Subscribe
 
@@ -136,7 +136,7 @@ namespace Ita.Wamp
             Method = m
           });
 
-          methodCount++;
+          endpointCount++;
         }
       }
 
@@ -179,14 +179,14 @@ namespace Ita.Wamp
             Method = m
           });
 
-          methodCount++;
+          endpointCount++;
         }
       }
 
       #endregion
 
       // Total of subscribe and unsubscribe endpoints registered by this call.
-      return methodCount;
+      return endpointCount;
     }
   }
 }

@@ -25,12 +25,12 @@ namespace Ita.Wamp.Messages
 
             // Positional arguments are optional in a CALL. When they are absent, Arguments stays
             // null rather than empty.
-            if (wampMessage.Arguments.Length > 3)
+            if (wampMessage.Arguments.Length > (int)ArgumentIndex.Arguments)
                 Arguments = ToList(wampMessage.Arguments[(int)ArgumentIndex.Arguments]);
 
             // Keyword arguments can only be present after positional ones, so they are read only
             // when there are five or more fields.
-            if (wampMessage.Arguments.Length > 4)
+            if (wampMessage.Arguments.Length > (int)ArgumentIndex.ArgumentsKw)
                 ArgumentsKw = ToDictionary(wampMessage.Arguments[(int)ArgumentIndex.ArgumentsKw]);
         }
 

@@ -34,10 +34,10 @@ namespace Ita.Wamp.Messages
 
             Error = wampMessage.Arguments[(int)ArgumentIndex.Error].ToString();
 
-            if (wampMessage.Arguments.Length > 4)
+            if (wampMessage.Arguments.Length > (int)ArgumentIndex.Arguments)
                 Arguments = ToList(wampMessage.Arguments[(int)ArgumentIndex.Arguments]);
 
-            if(wampMessage.Arguments.Length > 5)
+            if(wampMessage.Arguments.Length > (int)ArgumentIndex.ArgumentsKw)
                 ArgumentsKw = ToDictionary(wampMessage.Arguments[(int)ArgumentIndex.ArgumentsKw]);
         }
 
