@@ -25,10 +25,10 @@ namespace Intel.Ita
         // generates a UInt64 that fits in a JSON double with no rounding errors ie <2^53
         public static UInt64 GenerateRandomWampId()
         {
-            Byte[] IdByte = new Byte[8];
-            _idRandom.NextBytes(IdByte);
+            Byte[] idBytes = new Byte[8];
+            _idRandom.NextBytes(idBytes);
 
-            return BitConverter.ToUInt64(IdByte, 0) >> 11;
+            return BitConverter.ToUInt64(idBytes, 0) >> 11;
         }
 
     }

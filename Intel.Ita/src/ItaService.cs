@@ -92,34 +92,7 @@ namespace Intel.Ita
 
 
         public delegate void ConnectionStateChangeHandler(ConnectionState State);
-        public event ConnectionStateChangeHandler OnConnectionStateChange
-        {
-            add
-            {
-                ConnectionStateChangeHandler oldVal, newVal;
-                do
-                {
-                    oldVal = mOnConnectionStateChange;
-                    // Lock-free add: the delegate is rebuilt and swapped in only if no other
-                    // thread changed it meanwhile, otherwise the loop retries.
-                    newVal = (ConnectionStateChangeHandler)ConnectionStateChangeHandler.Combine(oldVal, value);
-                }
-                while (System.Threading.Interlocked.CompareExchange(ref mOnConnectionStateChange, newVal, oldVal) != oldVal);
-            }
-            remove
-            {
-                ConnectionStateChangeHandler oldVal, newVal;
-                do
-                {
-                    oldVal = mOnConnectionStateChange;
-                    newVal = (ConnectionStateChangeHandler)ConnectionStateChangeHandler.Remove(oldVal, value);
-                }
-                while (System.Threading.Interlocked.CompareExchange(ref mOnConnectionStateChange, newVal, oldVal) != oldVal);
-
-            }
-
-        }
-        ConnectionStateChangeHandler mOnConnectionStateChange;
+        public event ConnectionStateChangeHandler OnConnectionStateChange;
         /// <summary>
         /// Read straight from the native library on each access, so it is not cached here.
         /// </summary>
@@ -179,7 +152,7 @@ namespace Intel.Ita
 
         void InternalConnectionStateChange(ConnectionState state)
         {
-            mOnConnectionStateChange(state);
+            OnConnectionStateChange(state);
         }
 
         static void InternalStaticConnectionStateChange(Intel.ItaLib.ConnectionState state)
@@ -195,8 +168,8 @@ namespace Intel.Ita
 
             foreach (var inst in instances)
             {
-                if (inst.mOnConnectionStateChange != null)
-                    inst.mOnConnectionStateChange((ConnectionState)state);
+                if (inst.OnConnectionStateChange != null)
+                    inst.OnConnectionStateChange((ConnectionState)state);
             }
 
             // On disconnect every open WAMP session is told to close, from a copy taken under the
@@ -269,24 +242,24 @@ namespace Intel.Ita
             }
 
             // crop the path for the up to the second (delimited by 2 /s) path element or any tokens appended to the end by ?
-            String CroppedUri = ResourceIn;
+            String croppedUri = ResourceIn;
             // Example: "svc/api/item?x=1" is cut to "svc/api", and "svc?x=1" to "svc". A leading
             // slash leaves the path whole, since only indexes above 0 count.
-            int index = CroppedUri.IndexOf("/");
-            if(index > 0)
+            int firstSlash = croppedUri.IndexOf("/");
+            if(firstSlash > 0)
             {
-                int index2 = CroppedUri.Substring(index+1).IndexOf("/");
-                if(index2 > 0){
-                    CroppedUri = CroppedUri.Substring(0, index + 1 + index2);
+                int secondSlash = croppedUri.Substring(firstSlash+1).IndexOf("/");
+                if(secondSlash > 0){
+                    croppedUri = croppedUri.Substring(0, firstSlash + 1 + secondSlash);
                 }
             }
-            int index3 = CroppedUri.IndexOf("?");
-            if(index3 > 0)
+            int queryStart = croppedUri.IndexOf("?");
+            if(queryStart > 0)
             {
-                CroppedUri = CroppedUri.Substring(0, index3);
+                croppedUri = croppedUri.Substring(0, queryStart);
             }
-            if (registrations.ContainsKey(CroppedUri))
-                registrations[CroppedUri].InternalProcessHttpRequest(RequestId, VerbIn, ResourceIn, HeadersIn, ContentIn, CroppedUri);
+            if (registrations.ContainsKey(croppedUri))
+                registrations[croppedUri].InternalProcessHttpRequest(RequestId, VerbIn, ResourceIn, HeadersIn, ContentIn, croppedUri);
         }
 
         class InternalSendHttpResponseAcceptor
@@ -380,14 +353,14 @@ namespace Intel.Ita
             // thread.
             transaction.SendHttpResponse += acceptor.SendHttpResponse;
 
-            HttpRequest<string> Request = new HttpRequest<string>()
+            HttpRequest<string> request = new HttpRequest<string>()
             {
                 Content = ContentIn,
                 Verb = VerbIn,
                 Headers = HeadersFromString(HeadersIn),
                 Uri = ResourceIn,
             };
-            transaction.ProcessHttpRequest(Request);
+            transaction.ProcessHttpRequest(request);
         }
 
         void InternalProcessAuthenticationRequest(UInt64 RequestId, String VerbIn, String ResourceIn, String HeadersIn, String ContentIn)
@@ -397,14 +370,14 @@ namespace Intel.Ita
             InternalSendAuthResponseAcceptor acceptor = new InternalSendAuthResponseAcceptor(RequestId);
             transaction.SendAuthResponse += acceptor.SendAuthResponse;
 
-            AuthRequest<string> Request = new AuthRequest<string>()
+            AuthRequest<string> request = new AuthRequest<string>()
             {
                 Content = ContentIn,
                 Verb = VerbIn,
                 Headers = HeadersFromString(HeadersIn),
                 Uri = ResourceIn,
             };
-            transaction.ProcessAuthRequest(Request);
+            transaction.ProcessAuthRequest(request);
         }
 
         /// <summary>
@@ -414,13 +387,13 @@ namespace Intel.Ita
         {
             WampEncoding encoding = WampEncoding.Json;
 
-            bool AlreadyRegistered;
+            bool alreadyRegistered;
             lock (mWampSessions)
             {
-                AlreadyRegistered = mWampSessions.ContainsKey(SessionId);
+                alreadyRegistered = mWampSessions.ContainsKey(SessionId);
             }
             // A repeated init for a known session id is ignored, so no second session is created.
-            if (AlreadyRegistered)
+            if (alreadyRegistered)
                 return 0;
             // The send hook is attached before the session is stored, so a message it sends at
             // once still finds no id and is dropped. An endpoint without a WAMP factory gets no
@@ -473,10 +446,10 @@ namespace Intel.Ita
 
         static void InternalStaticProcessWampMsgSend(WampSession session, IWampMessage msg)
         {
-            UInt64 SessionId = 0;
+            UInt64 sessionId = 0;
             lock (mWampSessions)
             {
-                if (!mWampSessionsReverse.TryGetValue(session, out SessionId))
+                if (!mWampSessionsReverse.TryGetValue(session, out sessionId))
                     return;
             }
             // Non-JSON messages are silently dropped.
@@ -484,7 +457,7 @@ namespace Intel.Ita
             if (jsonMsg == null)
                 return;
 
-            CsLibWrapper.SendWampMessage(SessionId, jsonMsg.Json);
+            CsLibWrapper.SendWampMessage(sessionId, jsonMsg.Json);
         }
 
         static int InternalStaticProcessWampConnectionInit(UInt64 SessionId, UInt32 Encoding, UInt64 BaseId, String Endpoint)
@@ -495,10 +468,9 @@ namespace Intel.Ita
                 registrations = new Dictionary<string, ItaService>(mRegistrations);
             }
 
-            var resourceRoute = Endpoint;
             // Matches the exact endpoint or one of its subpaths; SingleOrDefault throws if two
             // registered keys both match.
-            string key = registrations.Keys.SingleOrDefault(k => resourceRoute == k || resourceRoute.StartsWith(k + "/"));
+            string key = registrations.Keys.SingleOrDefault(k => Endpoint == k || Endpoint.StartsWith(k + "/"));
             if (key != null)
                 registrations[key].InternalProcessWampConnectionInit(SessionId, Encoding, BaseId, key);
 
