@@ -49,14 +49,14 @@ namespace FidoManager.Asm
                     }
                 }
 
-                IAsmCommunicator comObj = AsmOrchestrator.GetAsmCommunicator();
+                IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
                 // When no communicator is available, the reply keeps the error status and has no
                 // responseData.
-                if (comObj != null)
+                if (asmCommunicator != null)
                 {
                     Uaf.Asm.AuthenticateOut authenticateOut;
                     // The two trailing nulls are passed on unchanged to the communicator.
-                    asmResp.statusCode = comObj.Authenticate(authenticatorIndex, authenticateIn, out authenticateOut, null, null);
+                    asmResp.statusCode = asmCommunicator.Authenticate(authenticatorIndex, authenticateIn, out authenticateOut, null, null);
                     asmResp.responseData = authenticateOut;
                 }
             }

@@ -33,11 +33,11 @@ namespace FidoManager.Asm
                     return Newtonsoft.Json.JsonConvert.SerializeObject(asmResp);
                 }
 
-                IAsmCommunicator comObj = AsmOrchestrator.GetAsmCommunicator();
-                if (comObj != null)
+                IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
+                if (asmCommunicator != null)
                 {
                     // The reply carries only the status code; no responseData is set.
-                    asmResp.statusCode = comObj.Deregister(authenticatorIndex, deregisterIn);
+                    asmResp.statusCode = asmCommunicator.Deregister(authenticatorIndex, deregisterIn);
                 }
             }
             catch (Exception ex)

@@ -19,13 +19,13 @@ namespace FidoManager.Asm
 
         public string Execute(ushort authenticatorIndex, string json)
         {
-            IAsmCommunicator comObj = AsmOrchestrator.GetAsmCommunicator();
+            IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
             // When no communicator is available, the reply keeps the error status and null
             // responseData.
-            if (comObj != null)
+            if (asmCommunicator != null)
             {
                 Uaf.Asm.GetInfoOut getInfoOut;
-                asmResp.statusCode = comObj.GetInfo(out getInfoOut);
+                asmResp.statusCode = asmCommunicator.GetInfo(out getInfoOut);
                 asmResp.responseData = getInfoOut;
             }
 

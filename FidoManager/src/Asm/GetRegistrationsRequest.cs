@@ -20,12 +20,12 @@ namespace FidoManager.Asm
 
         public string Execute(ushort authenticatorIndex, string json)
         {
-            IAsmCommunicator comObj = AsmOrchestrator.GetAsmCommunicator();
-            if (comObj != null)
+            IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
+            if (asmCommunicator != null)
             {
                 Uaf.Asm.GetRegistrationsOut getRegistrationsOut;
                 // The result status and the registrations list are both copied into the reply.
-                asmResp.statusCode = comObj.GetRegistrations(authenticatorIndex, out getRegistrationsOut);
+                asmResp.statusCode = asmCommunicator.GetRegistrations(authenticatorIndex, out getRegistrationsOut);
                 asmResp.responseData = getRegistrationsOut;
             }
 

@@ -19,7 +19,7 @@ namespace FidoManager.Asm
 
         public string Execute(ushort authenticatorIndex, string json)
         {
-            IAsmCommunicator comObj = AsmOrchestrator.GetAsmCommunicator();
+            IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
 
             // The reply always carries the error status set in the base constructor.
             return Newtonsoft.Json.JsonConvert.SerializeObject(asmResp);

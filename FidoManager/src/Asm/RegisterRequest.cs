@@ -33,12 +33,12 @@ namespace FidoManager.Asm
                     return Newtonsoft.Json.JsonConvert.SerializeObject(asmResp);
                 }
 
-                IAsmCommunicator comObj = AsmOrchestrator.GetAsmCommunicator();
-                if (comObj != null)
+                IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
+                if (asmCommunicator != null)
                 {
                     Uaf.Asm.RegisterOut registerOut;
                     // The two trailing nulls are passed on unchanged to the communicator.
-                    asmResp.statusCode = comObj.Register(authenticatorIndex, registerIn, out registerOut, null, null);
+                    asmResp.statusCode = asmCommunicator.Register(authenticatorIndex, registerIn, out registerOut, null, null);
                     asmResp.responseData = registerOut;
                 }
             }
