@@ -43,7 +43,7 @@ namespace ProviderManager.BelriRixCS
                 m_Log.Debug("Transaction Task has Completed");
             }
 
-            if (request.Content != null && request.Content.Length > "belririxment/getassertion".Length)
+            if (request.Content != null && request.Content.Length > BelriRixServicer.GETASSERTION_EP.Length)
             {
                 string query = request.Content.Substring(request.Content.IndexOf('?') + 1);
                 if (string.IsNullOrEmpty(query))

@@ -103,13 +103,13 @@ namespace ProviderManager.BelriRixCS
 
             if (response != null && response.Length > 1)
             {
-                var aData = new AssertionData
+                var assertionData = new AssertionData
                 {
                     // Base64 encode the binary assertion
                     assertion = Convert.ToBase64String(response)
                 };
 
-                string jsonString = JsonConvert.SerializeObject(aData);
+                string jsonString = JsonConvert.SerializeObject(assertionData);
                 SendJsonResponse(jsonString);
             }
             else if (response == null || response.Length == 0)

@@ -84,34 +84,34 @@ namespace ProviderManager.BelriRixCS
         {
             try
             {
-                string query = string.Empty;
-                RequestStatusCode hResult = Mediator.GetInstance().NotifyRequestMatchRequest(data, out query);
-                m_Log.DebugFormat("NotifyRequestMatchRequest returned status = {0}  SessionId = {1}", hResult, query);
+                string sessionId = string.Empty;
+                RequestStatusCode status = Mediator.GetInstance().NotifyRequestMatchRequest(data, out sessionId);
+                m_Log.DebugFormat("NotifyRequestMatchRequest returned status = {0}  SessionId = {1}", status, sessionId);
 
-                if (hResult == RequestStatusCode.Success)
+                if (status == RequestStatusCode.Success)
                 {
-                    if (String.IsNullOrEmpty(query))
+                    if (String.IsNullOrEmpty(sessionId))
                     {
                         m_Log.Error("Invalid Web Url, Challenge or Factor");
                         SendErrorResponse(HttpStatusCode.BadRequest, "Invalid Web Url, Challenge or Factor");
                         return;
                     }
 
-                    var aData = new SessionData
+                    var sessionData = new SessionData
                     {
-                        sessionuri = "belririxment/getassertion?" + query
+                        sessionuri = BelriRixServicer.GETASSERTION_EP + "?" + sessionId
                     };
 
-                    string jsonString = JsonConvert.SerializeObject(aData);
+                    string jsonString = JsonConvert.SerializeObject(sessionData);
                     SendJsonResponse(jsonString);
                 }
-                else if (hResult == RequestStatusCode.Conflict)
+                else if (status == RequestStatusCode.Conflict)
                 {
                     m_Log.Warn("Conflict: transaction in process!");
                     SendErrorResponse(HttpStatusCode.Conflict, "Assertion is pending");
                 }
-                else if ((hResult == RequestStatusCode.InvalidFactorType) ||
-                         (hResult == RequestStatusCode.InvalidWebOrigin))
+                else if ((status == RequestStatusCode.InvalidFactorType) ||
+                         (status == RequestStatusCode.InvalidWebOrigin))
                 {
                     m_Log.Error($" Invalid Web Url, Challenge or Factor");
                     SendErrorResponse(HttpStatusCode.BadRequest, "Invalid Web Url, Challenge or Factor");
