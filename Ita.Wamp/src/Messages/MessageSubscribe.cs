@@ -15,8 +15,8 @@ namespace Ita.Wamp.Messages
 
             Options = ToDictionary(wampMessage.Arguments[(int)ArgumentIndex.Options]);
 
-            // The topic is kept in its original case. Handler lookup lowercases it, but the
-            // duplicate check in the session does not.
+            // The topic is kept in its original case. The session lowercases it for the handler
+            // lookup and the duplicate check.
             Topic = wampMessage.Arguments[(int)ArgumentIndex.Topic].ToString();
         }
 
